@@ -1,0 +1,13 @@
+namespace RalvoLin.Activation;
+
+/// <summary>
+/// Days is taken as any 32-bit integer the server sends; zero or negative values are not rejected
+/// here.
+/// </summary>
+public sealed record TrialOffer(bool Available, int Days);
+
+/// <summary>
+/// 一次向服务器发起 refresh 的结果。Grant is null when the server reported the device inactive
+/// and no license was received.
+/// </summary>
+public sealed record ActivationSync(ActivationGrant? Grant, TrialOffer Trial);
