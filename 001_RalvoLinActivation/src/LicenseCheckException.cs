@@ -7,4 +7,6 @@ public sealed class LicenseCheckException : Exception
 {
     /// <summary>What was wrong with the license.</summary>
     public LicenseError Error { get; }
+
+    public LicenseCheckException(LicenseError error) : base(error.ToString()) => Error = error;
 }
