@@ -75,3 +75,10 @@ public sealed class DuplicateGroup
 /// <summary>Progress for the UI's "reading..." line.</summary>
 public sealed record DuplicateProgress(
     DuplicatePhase Phase, string Path, long ComparedBytes, long TotalBytes, long WastedBytes);
+
+/// <summary>Sizes are grouped first, then the candidates are read and compared.</summary>
+public enum DuplicatePhase
+{
+    Grouping,
+    Comparing,
+}

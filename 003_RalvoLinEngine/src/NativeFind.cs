@@ -2,6 +2,9 @@ using System.IO.Enumeration;
 
 namespace RalvoLin.Engine;
 
+/// <summary>Sees one entry of a folder while the OS still holds it.</summary>
+internal delegate void EntryVisitor(ref FileSystemEntry entry);
+
 /// <summary>
 /// The one place a folder is walked with the .NET file API, so every directory
 /// listing of this app is done the same way.

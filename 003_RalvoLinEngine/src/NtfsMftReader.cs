@@ -430,3 +430,18 @@ internal static class NativeVolume
         return buffer;
     }
 }
+
+/// <summary>One file table record: a file or folder, its parent and its size.</summary>
+public sealed class MftFile
+{
+    public ulong Frn { get; set; }
+    public ulong ParentFrn { get; set; }
+    public string Name { get; set; } = "";
+    public long LogicalSize { get; set; }
+    public bool IsDirectory { get; set; }
+    public uint Attributes { get; set; }
+    public bool HasData { get; set; }
+
+    /// <summary>Holds attributes of the record named by its Frn, not a file of its own.</summary>
+    public bool IsExtension { get; set; }
+}

@@ -255,7 +255,7 @@ public sealed class VolumeSnapshot
                 // Files and folders held online are dropped before anything is read, so the walk
                 // never triggers a download.
                 if ((entry.Attributes & (FileAttributes.Offline
-                                         | FileAttributes.RecallOnDataAccess | FileAttributes.RecallOnOpen)) != 0) return;
+                                         | (FileAttributes)0x00400000 | (FileAttributes)0x00040000)) != 0) return;
 
                 if (entry.IsDirectory)
                 {

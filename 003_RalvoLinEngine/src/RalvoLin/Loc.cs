@@ -52,6 +52,8 @@ public static class Loc
         IReadOnlyDictionary<string, string> Table,
         IReadOnlyDictionary<string, string> Fallback);
 
+    private static readonly Dictionary<string, string> Empty = new();
+
     private static volatile State _state = new(AppLanguage.SimplifiedChinese,
         Empty, Empty);
 
@@ -304,8 +306,6 @@ public static class Loc
             return Empty;
         }
     }
-
-    private static readonly Dictionary<string, string> Empty = new();
 
     private static string PreferencePath =>
         Path.Combine(
