@@ -233,9 +233,10 @@ public sealed class EngineRulesTests
     private static void Put16(byte[] bytes, int offset, int value) => BitConverter.TryWriteBytes(bytes.AsSpan(offset), (ushort)value);
     private static void Put32(byte[] bytes, int offset, uint value) => BitConverter.TryWriteBytes(bytes.AsSpan(offset), value);
     private static void Put64(byte[] bytes, int offset, ulong value) => BitConverter.TryWriteBytes(bytes.AsSpan(offset), value);
+}
 
-    private sealed class Collect(List<ScanProgress> into) : IProgress<ScanProgress>
-    {
-        public void Report(ScanProgress value) => into.Add(value);
-    }
+/// <summary>Keeps every progress report, in order.</summary>
+internal sealed class Collect(List<ScanProgress> into) : IProgress<ScanProgress>
+{
+    public void Report(ScanProgress value) { lock (into) into.Add(value); }
 }
