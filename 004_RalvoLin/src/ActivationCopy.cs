@@ -15,13 +15,13 @@ internal static class ActivationCopy
         return issue.Kind switch
         {
             ActivationIssueKind.Server => Server(issue.Code),
-            ActivationIssueKind.ActivationCode => Loc.L("请输入有效的激活码"),
-            ActivationIssueKind.Network => Loc.L("无法连接激活服务器，请检查网络后重试"),
-            ActivationIssueKind.Deactivated => Loc.L("本机授权已失效（已解绑、禁用或到期），请重新输入激活码"),
+            ActivationIssueKind.InvalidCode => Loc.L("请输入有效的激活码"),
+            ActivationIssueKind.Unreachable => Loc.L("无法连接激活服务器，请检查网络后重试"),
+            ActivationIssueKind.Revoked => Loc.L("本机授权已失效（已解绑、禁用或到期），请重新输入激活码"),
             ActivationIssueKind.Expired => Loc.L("授权已到期，请输入新的激活码续期"),
             ActivationIssueKind.ClockRollback => Loc.L("系统时间早于上次使用时间，请校准时间后联网验证"),
-            ActivationIssueKind.InvalidResponse => Loc.L("授权数据无效，请重新激活"),
-            ActivationIssueKind.Device => Loc.L("无法读取本机设备标识"),
+            ActivationIssueKind.InvalidLicense => Loc.L("授权数据无效，请重新激活"),
+            ActivationIssueKind.DeviceUnavailable => Loc.L("无法读取本机设备标识"),
             _ => Loc.L("激活服务地址未配置")
         };
     }
@@ -49,7 +49,7 @@ internal static class ActivationCopy
         {
             LicensePlan.Trial => Loc.L("免费试用"),
             LicensePlan.Monthly => Loc.L("月度授权"),
-            LicensePlan.Annual => Loc.L("年度授权"),
+            LicensePlan.Yearly => Loc.L("年度授权"),
             LicensePlan.Lifetime => Loc.L("终身授权"),
             _ => Loc.L("正式版")
         };
@@ -68,7 +68,7 @@ internal static class ActivationCopy
         return license.Plan switch
         {
             LicensePlan.Trial => Loc.L("试用剩余 {0} 天", days),
-            LicensePlan.Monthly or LicensePlan.Annual
+            LicensePlan.Monthly or LicensePlan.Yearly
                 => Loc.L("{0} · 剩余 {1} 天", PlanName(license.Plan), days),
             LicensePlan.Lifetime => Loc.L("终身授权"),
             _ => Loc.L("{0} · 剩余 {1} 天", PlanName(license.Plan), days),

@@ -727,7 +727,7 @@ sealed class CleanFlow
             JobNotifier.ScanReady(_spec.Id,
                 entries.Count > 0 ? Loc.L("发现 {0} 项，约 {1}。可直接清理或打开查看。", entries.Count, ByteText.Format(total))
                                   : Loc.L("没有发现可清理的缓存。"),
-                toast: null);
+                title: null);
         else
             JobNotifier.ScanReady(_spec.Id,
                 entries.Count == 0 ? Loc.L("没有发现可清理的项目。")
@@ -743,7 +743,7 @@ sealed class CleanFlow
         if (_result is null) return;
         if (_category is null)
             JobNotifier.JobDone(_spec.Id,
-                Loc.L("已清理 {0} 项，释放 {1}。", _result.Deleted, ByteText.Format(_result.FreedBytes)), toast: null);
+                Loc.L("已清理 {0} 项，释放 {1}。", _result.Deleted, ByteText.Format(_result.FreedBytes)), title: null);
         else
             JobNotifier.JobDone(_spec.Id,
                 Loc.L("已处理 {0} 项，释放 {1}。", _result.Deleted, ByteText.Format(_result.FreedBytes)),

@@ -315,13 +315,13 @@ sealed class DuplicatesPage
 
         // The notice states a 10 MB floor: 10 × 1024 × 1024 = 10,485,760 bytes.
         var threshold = Ui.Text(Loc.L("小于 {0} 的文件会跳过，不参与比对。", ByteText.Format(10L * 1024 * 1024)),
-            11.5, 0.5, muted: true);
+            11.5, 0.5);
         threshold.Margin = new Thickness(0, 10, 0, 0);
         panel.Children.Add(threshold);
 
         if (_message is not null)
         {
-            var message = Ui.Text(_message, 13, 1, muted: true);
+            var message = Ui.Text(_message, 13, 1);
             message.Foreground = Ui.Br(Ui.Gold);
             message.Margin = new Thickness(0, 12, 0, 0);
             panel.Children.Add(message);
@@ -546,7 +546,7 @@ sealed class DuplicatesPage
         header.Children.Add(sort);
         column.Children.Add(header);
 
-        var search = FileReview.SearchField(_query, query => { _query = query; RefreshVisible(); });
+        var search = FileReview.SearchField(_query, query => { _query = query; RefreshVisible(); }, null);
         search.Margin = new Thickness(12, 0, 12, 12);
         Grid.SetRow(search, 1);
         column.Children.Add(search);
@@ -605,7 +605,7 @@ sealed class DuplicatesPage
     {
         var mark = new Ui.CheckMark(18, Ui.Cyan);
         mark.VerticalAlignment = VerticalAlignment.Center;
-        var select = Ui.PlainButton(mark, new CornerRadius(8), Ui.Br(Clear), margin: new Thickness(8, 0, 4, 0));
+        var select = Ui.PlainButton(mark, new CornerRadius(8), Ui.Br(Clear), padding: new Thickness(8, 0, 4, 0));
         select.VerticalAlignment = VerticalAlignment.Stretch;
         ToolTipService.SetToolTip(select, Loc.L("选中或取消这一组的副本"));
 
@@ -632,7 +632,7 @@ sealed class DuplicatesPage
         Grid.SetColumn(wasted, 2);
         content.Children.Add(wasted);
 
-        var row = Ui.PlainButton(content, new CornerRadius(10), Ui.Br(Clear), margin: new Thickness(2, 0, 10, 0));
+        var row = Ui.PlainButton(content, new CornerRadius(10), Ui.Br(Clear), padding: new Thickness(2, 0, 10, 0));
         row.HorizontalAlignment = HorizontalAlignment.Stretch;
         row.HorizontalContentAlignment = HorizontalAlignment.Stretch;
         row.VerticalAlignment = VerticalAlignment.Stretch;
@@ -722,7 +722,7 @@ sealed class DuplicatesPage
         sign.Margin = new Thickness(0, 1, 0, 0);
         notice.Children.Add(sign);
         var words = Ui.Text(Loc.L("处理前请仔细核对每一项。如果你是开发人员，请确认它是否是程序预先创建的存储文件，比如数据库文件。"),
-            11.5, 0.55, muted: true);
+            11.5, 0.55);
         Grid.SetColumn(words, 1);
         notice.Children.Add(words);
         Grid.SetRow(notice, 1);
@@ -798,7 +798,7 @@ sealed class DuplicatesPage
         Grid.SetColumn(items, 2);
         line.Children.Add(items);
 
-        var selectRow = Ui.PlainButton(line, new CornerRadius(12), Ui.Br(Clear), margin: new Thickness(12, 9, 4, 9));
+        var selectRow = Ui.PlainButton(line, new CornerRadius(12), Ui.Br(Clear), padding: new Thickness(12, 9, 4, 9));
         selectRow.HorizontalAlignment = HorizontalAlignment.Stretch;
         selectRow.HorizontalContentAlignment = HorizontalAlignment.Stretch;
 

@@ -30,8 +30,7 @@ static class FeaturePages
                     Cyan, Blue,
                     (progress, token) => new SmartCleanEngine(AppServices.Current.Catalog).PreviewAsync(new(), progress, token),
                     (report, progress, token) => new SmartCleanEngine(AppServices.Current.Catalog).CleanAsync(report, new(), progress, token),
-                    AdminAvailable: true,
-                    AdminScan: AdminClean.ScanAsync)).Root;
+                    Authorize: AdminClean.ScanAsync)).Root;
             case "work":
                 return new WorkCleanPage().Root;
             case "game":

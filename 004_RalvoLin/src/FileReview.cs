@@ -13,6 +13,9 @@ using D = RalvoLin.Ui;
 
 namespace RalvoLin;
 
+/// <summary>How chosen files leave the disk: to the recycle bin (the default) or for good.</summary>
+enum RemoveMode { Recycle, Permanent }
+
 /// Shared presentation for the large-file and duplicate reviews: sort choices and the
 /// remove-confirmation wording. Each page owns its own data and state.
 static class FileReview

@@ -33,7 +33,7 @@ sealed class GameCleanPage
     static CategoryInfo Info(GameCategory category) => category switch
     {
         // 列出游戏只读取大小，没有可清理的东西。
-        GameCategory.Installed => new CategoryInfo(Loc.L("查看游戏大小"), Loc.L("按大小查看已安装的游戏"), "gamecontroller", Ui.Teal,
+        GameCategory.InstalledGames => new CategoryInfo(Loc.L("查看游戏大小"), Loc.L("按大小查看已安装的游戏"), "gamecontroller", Ui.Teal,
             Ui.Rgb(46, 120, 122, 255), new[] { "flag", "trophy" },
             Loc.L("只查看游戏占用的空间，不会删除任何文件。勾选游戏可以合计它们的容量。"),
             Loc.L("正在扫描已安装游戏…"),
@@ -62,24 +62,24 @@ sealed class GameCleanPage
     {
         var info = Info(category);
         var spec = new CleanSpec(
-            Feature: "game",
+            Id: "game",
             Title: info.Title,
             Subtitle: info.Subtitle,
             Icon: info.Icon,
             From: info.From,
             To: info.To,
-            Preview: (progress, token) =>
+            Scan: (progress, token) =>
                 new GameCleanupEngine(AppServices.Current.Catalog).PreviewAsync(category, new ScanContext(), progress, token),
             Clean: (report, progress, token) =>
                 new GameCleanupEngine(AppServices.Current.Catalog).CleanAsync(report, new ScanContext(), progress, token),
-            Options: new CategoryOptions(
-                Title: Loc.L("游戏清理"),
-                Back: ShowOverview,
+            Category: new CategoryOptions(
+                BackTitle: Loc.L("游戏清理"),
+                OnBack: ShowOverview,
                 Note: info.Note,
-                Scanning: info.Scanning,
+                ScanningTitle: info.Scanning,
                 EmptyHint: info.EmptyHint,
-                Confirm: info.Confirm,
-                CheckedLabel: category == GameCategory.Installed ? Loc.L("扫描完成，已显示您电脑上的所有已安装游戏") : null));
+                ConfirmText: info.Confirm,
+                ViewOnlyTitle: category == GameCategory.InstalledGames ? Loc.L("扫描完成，已显示您电脑上的所有已安装游戏") : null));
 
         // The outgoing flow is told to release idle resources before being replaced; once _flow
         // points at the new flow the old one is unreachable from ReleaseIdle.
@@ -106,7 +106,7 @@ sealed class GameCleanPage
         // Columns split 3:2, so the Installed card takes three fifths of the picker width.
         picker.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(3, GridUnitType.Star) });
         picker.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(2, GridUnitType.Star) });
-        foreach ((GameCategory category, int column) in new[] { (GameCategory.Installed, 0), (GameCategory.Cache, 1) })
+        foreach ((GameCategory category, int column) in new[] { (GameCategory.InstalledGames, 0), (GameCategory.PlatformCaches, 1) })
         {
             var meta = Info(category);
             var card = CategoryCards.Create(meta.Icon, meta.Title, meta.Subtitle, meta.From, meta.To,

@@ -64,7 +64,7 @@ public static class Program
                     new DispatcherQueueSynchronizationContext(
                         DispatcherQueue.GetForCurrentThread()));
 
-                _ = new App();
+                new App();
             });
         }
         finally

@@ -12,6 +12,9 @@ using HorizontalAlignment = Microsoft.UI.Xaml.HorizontalAlignment;
 
 namespace RalvoLin;
 
+/// <summary>What a scan covers: a whole drive, the user's home folder, or a picked folder.</summary>
+internal enum ScopeKind { Volume, Home, Folder }
+
 /// <summary>选择扫描位置：磁盘 · 用户主文件夹 · 文件夹。</summary>
 internal sealed class ScopePicker
 {

@@ -4,7 +4,7 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using RalvoLin.Engine;
-using RalvoLin.Ui;
+using static RalvoLin.Ui;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Storage;
 using Windows.Storage.Pickers;
@@ -143,7 +143,7 @@ internal sealed class ShredderFlow
             Stage.List => ListStage(),
             Stage.Shredding => Shredding(),
             _ => Done(),
-        }, animate: true);
+        }, fade: true);
 
         switch (stage)
         {
@@ -151,7 +151,7 @@ internal sealed class ShredderFlow
                 _orb.Set(Loc.L("粉碎"), OrbPhase.Idle);
                 // Only a non-empty list enables the orb.
                 _orb.Enabled = _paths.Count > 0;
-                _bar.Set(null, Ui.Ui.OrbCaption(TotalBytes()));
+                _bar.Set(null, Ui.OrbCaption(TotalBytes()));
                 break;
             case Stage.Shredding:
                 _orb.Set(Loc.L("粉碎中"), OrbPhase.Indeterminate);
@@ -197,7 +197,7 @@ internal sealed class ShredderFlow
         Button? action = null;
         if (_current is Stage.List or Stage.Done)
         {
-            action = Ui.Ui.Pill(Loc.L("重新开始"), "arrow.counterclockwise");
+            action = Ui.Pill(Loc.L("重新开始"), "arrow.counterclockwise");
             action.Click += (_, _) =>
             {
                 // Restart also clears any leftover notice, so Welcome shows no stale message.
@@ -215,24 +215,24 @@ internal sealed class ShredderFlow
     {
         var column = Kit.Column();
 
-        column.Children.Add(Ui.Ui.IllustrationView("shredder", 270, IllustrationMode.Idle));
+        column.Children.Add(Ui.IllustrationView("shredder", 270, IllustrationMode.Idle));
 
-        var title = Ui.Ui.Text(Loc.L("碎纸机"), 36, 1, Weight: FontWeights.Bold);
-        title.FontFamily = Ui.Ui.Display;
+        var title = Ui.Text(Loc.L("碎纸机"), 36, 1, weight: FontWeights.Bold);
+        title.FontFamily = Ui.Display;
         title.CharacterSpacing = -14;
         column.Children.Add(Kit.Center(title, new Thickness(0, 2, 0, 0)));
 
-        var detail = Ui.Ui.Text(Loc.L("直接删除不需要的文件，不经过回收站，删除后无法恢复。"), 17, 0.82);
+        var detail = Ui.Text(Loc.L("直接删除不需要的文件，不经过回收站，删除后无法恢复。"), 17, 0.82);
         column.Children.Add(Kit.Center(detail, new Thickness(0, 10, 0, 0)));
 
-        var add = Ui.Ui.FlowButton(Loc.L("选择文件…"), "plus");
+        var add = Ui.FlowButton(Loc.L("选择文件…"), "plus");
         add.Click += async (_, _) => await PickAsync();
         column.Children.Add(Kit.Center(add, new Thickness(0, 22, 0, 0)));
-        column.Children.Add(Kit.Center(Ui.Ui.Text(Loc.L("也可以直接把文件拖进来"), 12, 0.5), new Thickness(0, 10, 0, 0)));
+        column.Children.Add(Kit.Center(Ui.Text(Loc.L("也可以直接把文件拖进来"), 12, 0.5), new Thickness(0, 10, 0, 0)));
 
         if (_message is not null)
         {
-            column.Children.Add(Kit.Center(Ui.Ui.Notice(_message, _messageKind), new Thickness(0, 14, 0, 0)));
+            column.Children.Add(Kit.Center(Ui.Notice(_message, _messageKind), new Thickness(0, 14, 0, 0)));
         }
 
         var screen = new Grid { Padding = new Thickness(0, 0, 0, 12) };
@@ -259,9 +259,9 @@ internal sealed class ShredderFlow
 
         if (_message is not null)
         {
-            column.Children.Add(Ui.Ui.Notice(_message, _messageKind));
+            column.Children.Add(Ui.Notice(_message, _messageKind));
         }
-        column.Children.Add(Ui.Ui.Notice(Loc.L("轧碎会永久删除所选文件，且无法恢复。"), NoticeKind.Warning));
+        column.Children.Add(Ui.Notice(Loc.L("轧碎会永久删除所选文件，且无法恢复。"), NoticeKind.Warning));
 
         var rows = new StackPanel();
         // Iterate over a copy, because a row's remove button edits _paths.
@@ -269,9 +269,9 @@ internal sealed class ShredderFlow
         {
             rows.Children.Add(FileRow(path));
         }
-        column.Children.Add(Ui.Ui.GlassCard(rows, 8));
+        column.Children.Add(Ui.GlassCard(rows, 8));
 
-        var add = Ui.Ui.FlowButton(Loc.L("添加更多…"), "plus", FlowKind.Secondary);
+        var add = Ui.FlowButton(Loc.L("添加更多…"), "plus", FlowKind.Secondary);
         add.HorizontalAlignment = HorizontalAlignment.Left;
         add.Click += async (_, _) => await PickAsync();
         column.Children.Add(add);
@@ -291,27 +291,27 @@ internal sealed class ShredderFlow
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
         var badge = new Grid { Width = 34, Height = 34 };
-        badge.Children.Add(new Border { CornerRadius = new CornerRadius(10), Background = Ui.Ui.Br(Ui.Ui.Red, 0.16) });
-        var fileIcon = Ui.Ui.Icon("file", 15, Ui.Ui.Br(Ui.Ui.Red), 2);
+        badge.Children.Add(new Border { CornerRadius = new CornerRadius(10), Background = Ui.Br(Ui.Red, 0.16) });
+        var fileIcon = Ui.Icon("file", 15, Ui.Br(Ui.Red), 2);
         fileIcon.HorizontalAlignment = HorizontalAlignment.Center;
         fileIcon.VerticalAlignment = VerticalAlignment.Center;
         badge.Children.Add(fileIcon);
         grid.Children.Add(badge);
 
         var text = new StackPanel { Spacing = 3, VerticalAlignment = VerticalAlignment.Center };
-        text.Children.Add(Ui.Ui.Text(Path.GetFileName(path), 13.5, 0.94, Weight: FontWeights.Medium));
-        var detail = Ui.Ui.Text(Ui.Ui.ShortPath(path), 11.5, 0.48);
+        text.Children.Add(Ui.Text(Path.GetFileName(path), 13.5, 0.94, weight: FontWeights.Medium));
+        var detail = Ui.Text(Ui.ShortPath(path), 11.5, 0.48);
         detail.TextTrimming = TextTrimming.CharacterEllipsis;
         text.Children.Add(detail);
         Grid.SetColumn(text, 1);
         grid.Children.Add(text);
 
-        var sizeText = Ui.Ui.Number(ByteText.Format(size), 13, Ui.Ui.White(0.82));
+        var sizeText = Ui.Number(ByteText.Format(size), 13, Ui.White(0.82));
         sizeText.VerticalAlignment = VerticalAlignment.Center;
         Grid.SetColumn(sizeText, 2);
         grid.Children.Add(sizeText);
 
-        var remove = Ui.Ui.FlowIconButton("xmark", Loc.L("移除"));
+        var remove = Ui.FlowIconButton("xmark", Loc.L("移除"));
         remove.Width = 28;
         remove.Height = 28;
         remove.Click += (_, _) =>
@@ -331,12 +331,12 @@ internal sealed class ShredderFlow
     private UIElement Shredding()
     {
         var column = Kit.Column();
-        column.Children.Add(Ui.Ui.IllustrationView("shredder", 250, IllustrationMode.Working));
-        var title = Ui.Ui.ShimmerText(Loc.L("正在轧碎…"), 26, FontWeights.Bold);
+        column.Children.Add(Ui.IllustrationView("shredder", 250, IllustrationMode.Working));
+        var title = Ui.ShimmerText(Loc.L("正在轧碎…"), 26, FontWeights.Bold);
         title.HorizontalAlignment = HorizontalAlignment.Center;
         title.Margin = new Thickness(0, 14, 0, 0);
         column.Children.Add(title);
-        _count = Ui.Ui.Text(Loc.L("{0} 个文件 · {1}", _paths.Count, ByteText.Format(TotalBytes())), 14, 0.62);
+        _count = Ui.Text(Loc.L("{0} 个文件 · {1}", _paths.Count, ByteText.Format(TotalBytes())), 14, 0.62);
         column.Children.Add(Kit.Center(_count, new Thickness(0, 12, 0, 0)));
 
         var screen = new Grid { Padding = new Thickness(0, 0, 0, 12) };
@@ -349,18 +349,18 @@ internal sealed class ShredderFlow
         // _result is always assigned before Go(Stage.Done) is called from ShredAsync.
         var summary = _result!;
         var column = Kit.Column();
-        column.Children.Add(Ui.Ui.IllustrationView("shredder", 250, IllustrationMode.Done));
-        var heading = Ui.Ui.Text(summary.Failed == 0 ? Loc.L("清理完毕") : Loc.L("部分文件没能销毁"), 30, 1, Weight: FontWeights.Bold);
-        heading.FontFamily = Ui.Ui.Display;
+        column.Children.Add(Ui.IllustrationView("shredder", 250, IllustrationMode.Done));
+        var heading = Ui.Text(summary.Failed == 0 ? Loc.L("清理完毕") : Loc.L("部分文件没能销毁"), 30, 1, weight: FontWeights.Bold);
+        heading.FontFamily = Ui.Display;
         heading.Margin = new Thickness(0, 8, 0, 0);
         column.Children.Add(Kit.Center(heading));
         column.Children.Add(Kit.Center(
-            Ui.Ui.Text(Loc.L("已永久删除 {0} 个文件，释放 {1}。", summary.Deleted, ByteText.Format(summary.FreedBytes)), 16, 0.82),
+            Ui.Text(Loc.L("已永久删除 {0} 个文件，释放 {1}。", summary.Deleted, ByteText.Format(summary.FreedBytes)), 16, 0.82),
             new Thickness(0, 8, 0, 0)));
         if (summary.Failed > 0)
         {
             column.Children.Add(Kit.Center(
-                Ui.Ui.Notice(Loc.L("{0} 个文件没能删除，可能正在被其他程序使用。", summary.Failed), NoticeKind.Warning),
+                Ui.Notice(Loc.L("{0} 个文件没能删除，可能正在被其他程序使用。", summary.Failed), NoticeKind.Warning),
                 new Thickness(0, 18, 0, 0)));
         }
         var screen = new Grid { Padding = new Thickness(0, 0, 0, 12) };
@@ -394,7 +394,7 @@ internal sealed class ShredderFlow
         // Confirm stays disabled until the acknowledgement checkbox is ticked; the checkbox
         // callback is the only thing that re-enables it.
         dialog.ConfirmEnabled = false;
-        dialog.Body.Children.Add(Ui.Ui.FlowCheckbox(Loc.L("我已知晓：以上文件会被永久删除，无法恢复"), on => dialog.ConfirmEnabled = on));
+        dialog.Body.Children.Add(Ui.FlowCheckbox(Loc.L("我已知晓：以上文件会被永久删除，无法恢复"), on => dialog.ConfirmEnabled = on));
         if (!await dialog.ShowAsync())
         {
             return;

@@ -41,7 +41,7 @@ sealed class SpaceLensPage
     void ScopeChanged()
     {
         _message = null;
-        _host.Show(Welcome(), transition: false);
+        _host.Show(Welcome(), fade: false);
         _orb.Enabled = CanStart;
     }
 
@@ -163,7 +163,7 @@ sealed class SpaceLensPage
             Stage.Welcome => Welcome(),
             Stage.Scanning => Scanning(),
             _ => BuildResults(),
-        }, transition: _current != Stage.Results);
+        }, fade: _current != Stage.Results);
         BuildBar();
         if (_current == Stage.Results) RefreshAll();
         // The timer is stopped above and restarted only for scanning. A rescan restarts it
@@ -197,7 +197,7 @@ sealed class SpaceLensPage
             if (_countText is not null) _countText.Text = Loc.L("{0} 个文件", progress.Found.ToString("N0"));
             _orb.Set(
                 Loc.L("停止"),
-                progress.Fraction.HasValue ? Ui.OrbPhase.Percent : Ui.OrbPhase.Indeterminate,
+                progress.Fraction.HasValue ? Ui.OrbPhase.Progress : Ui.OrbPhase.Indeterminate,
                 Math.Max(0.03, progress.Fraction ?? 0));
         }
         else if (_overlayCount is not null)
@@ -236,7 +236,7 @@ sealed class SpaceLensPage
                 _orb.BusyActionable = true;
                 _orb.Enabled = true;
                 _orb.Set(Loc.L("停止"), Ui.OrbPhase.Indeterminate, 0);
-                _countText = Ui.OrbCaption();
+                _countText = Ui.OrbCaption(0);
                 _countText.Text = "";
                 _bar.Set(null, _countText, true);
                 break;
@@ -324,7 +324,7 @@ sealed class SpaceLensPage
         var row = new Grid { ColumnSpacing = 16, Margin = new(0, top, 0, 0) };
         row.ColumnDefinitions.Add(new() { Width = new(40) });
         row.ColumnDefinitions.Add(new() { Width = new(1, GridUnitType.Star) });
-        var glyph = Ui.Icon(icon, 26, Ui.White(0.62), strokeWidth: 1.5);
+        var glyph = Ui.Icon(icon, 26, Ui.White(0.62), weight: 1.5);
         glyph.VerticalAlignment = VerticalAlignment.Top;
         glyph.HorizontalAlignment = HorizontalAlignment.Left;
         row.Children.Add(glyph);
@@ -664,7 +664,7 @@ sealed class SpaceLensPage
 
     void BuildFooter()
     {
-        if (_scope.Scope == ScopeKind.Drive && _scope.Volume is { } volume)
+        if (_scope.Scope == ScopeKind.Volume && _scope.Volume is { } volume)
         {
             // 整盘扫描时显示卷的容量与已用空间。
             var column = new Grid { Padding = new(4, 0, 4, 0) };
@@ -674,7 +674,7 @@ sealed class SpaceLensPage
             stack.Children.Add(Ui.Text(Loc.L("{0}：{1}", volume.Name, ByteText.Format(volume.Capacity)),
                 12.5, 0.9, weight: FontWeights.Medium));
             stack.Children.Add(ScopePicker.UsageBar(
-                volume.Capacity > 0 ? (double)volume.Used / volume.Capacity : 0));
+                volume.Capacity > 0 ? (double)volume.Used / volume.Capacity : 0, 190));
             column.Children.Add(stack);
             var used = Ui.Text(Loc.L("已使用 {0}", ByteText.Format(volume.Used)),
                 11.5, 0.55);

@@ -126,7 +126,7 @@ internal static class TableParts
                 Process.Start(new ProcessStartInfo("explorer.exe", $"/select,\"{path}\"")
                     { UseShellExecute = false });
             }
-            else if (Path.GetDirectoryName(path) is { Length: > 0 } parent &&
+            else if (System.IO.Path.GetDirectoryName(path) is { Length: > 0 } parent &&
                      Directory.Exists(parent))
             {
                 Process.Start(new ProcessStartInfo("explorer.exe", $"\"{parent}\"")

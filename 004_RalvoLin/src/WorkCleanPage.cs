@@ -33,7 +33,7 @@ internal sealed class WorkCleanPage
     private void ReleaseIdle() => _flow?.ReleaseIdle();
 
     /// <summary>
-    /// Any category without its own case, including MediaFiles, falls through to the audio and
+    /// Any category without its own case, including Media, falls through to the audio and
     /// video entry. A new enum value would silently show as media.
     /// </summary>
     private static CategoryInfo Info(WorkCategory category) => category switch
@@ -45,7 +45,7 @@ internal sealed class WorkCleanPage
             "shippingbox", Ui.Purple, Ui.Rgb(107, 84, 184),
             Loc.L("会搜索用户文件夹和其他本地磁盘。只清理你勾选的项目。node_modules、.venv、target 等项目产物删除后，需要重新安装依赖或重新构建才能运行；Docker 构建缓存也会列在这里，由 Docker 自带命令清理。"),
             Loc.L("标有「需重装」或「有风险」的项目删除后无法撤销，排在列表下方；把鼠标移到标记上可查看删除后的影响。")),
-        WorkCategory.Emulators => new(Loc.L("模拟器"), Loc.L("Android 模拟器与系统镜像"),
+        WorkCategory.Simulators => new(Loc.L("模拟器"), Loc.L("Android 模拟器与系统镜像"),
             "iphone", Ui.Teal, Ui.Rgb(46, 120, 122),
             Loc.L("列出 Android 模拟器和系统镜像的占用。只清理你勾选的项目，删除后需要在 Android Studio 中重新创建或下载。"),
             Loc.L("Android 虚拟设备和系统镜像标有「有风险」，删除后无法恢复或需要重新下载。")),
@@ -72,21 +72,21 @@ internal sealed class WorkCleanPage
     private void Open(WorkCategory category)
     {
         var info = Info(category);
-        var isMedia = category == WorkCategory.MediaFiles;
+        var isMedia = category == WorkCategory.Media;
         var spec = new CleanSpec(
             "work", info.Title, info.Subtitle, info.Icon, info.From, info.To,
             (progress, token) => new WorkCleanupEngine(AppServices.Current.Catalog, null)
                 .PreviewAsync(category, new ScanContext(), progress, token),
             (report, progress, token) => new WorkCleanupEngine(AppServices.Current.Catalog, null)
                 .CleanAsync(report, new ScanContext(), progress, token),
-            Options: new CategoryOptions(
-                BackText: Loc.L("工作清理"),
+            Category: new CategoryOptions(
+                BackTitle: Loc.L("工作清理"),
                 OnBack: ShowOverview,
-                BackHint: info.Note,
-                ScanningText: isMedia ? Loc.L("正在扫描媒体文件…") : Loc.L("正在扫描{0}…", info.Title),
-                Intro: Loc.L("可以返回工作清理选择其他卡片。"),
-                Disclaimer: info.Warning,
-                MediaPoster: isMedia));
+                Note: info.Note,
+                ScanningTitle: isMedia ? Loc.L("正在扫描媒体文件…") : Loc.L("正在扫描{0}…", info.Title),
+                EmptyHint: Loc.L("可以返回工作清理选择其他卡片。"),
+                ResultsWarning: info.Warning,
+                MovesToRecycleBin: isMedia));
         // The previous flow releases its idle resources before it is replaced. Otherwise the old
         // flow would be dropped while still holding them.
         _flow?.ReleaseIdle();
@@ -105,9 +105,9 @@ internal sealed class WorkCleanPage
 
         var cache = Card(WorkCategory.DevCaches, CardStyle.Hero, ["code", "database"]);
         var modules = Card(WorkCategory.DevDependencies, CardStyle.Wide);
-        var emulator = Card(WorkCategory.Emulators, CardStyle.Tile);
+        var emulator = Card(WorkCategory.Simulators, CardStyle.Tile);
         var logs = Card(WorkCategory.Logs, CardStyle.Tile);
-        var media = Card(WorkCategory.MediaFiles, CardStyle.Wide);
+        var media = Card(WorkCategory.Media, CardStyle.Wide);
 
         var cleanupGrid = new Grid
         {

@@ -11,7 +11,7 @@ namespace RalvoLin;
 // ticks what they want, and the count in the footer always matches what is selected.
 //
 // The whole table lives inside a single card. Folders start expanded, except when the result is large.
-internal sealed class ResultsTable : Grid
+internal sealed class CleanListView : Grid
 {
     /// <summary>
     /// Caps how many entry rows one expanded group creates. Entries past the cap get no row, but
@@ -34,12 +34,17 @@ internal sealed class ResultsTable : Grid
     private readonly TextBlock _footerLeft = Ui.Text("", 11.5, 0.6);
     private readonly TextBlock _footerRight = Ui.Text("", 11.5, 0.6);
     private readonly Ui.CheckMark _all = new(18);
+    /// <summary>The leading cell of each visible entry row, by path: its check box, or during a
+    /// cleanup the entry's pending, done or failed mark.</summary>
+    private readonly Dictionary<string, Grid> _slots = new(StringComparer.OrdinalIgnoreCase);
+    /// <summary>How many finished entries of the running cleanup are already marked.</summary>
+    private int _finished;
 
     private bool _locked;
     public event Action? Changed;
 
     /// <param name="flat">Hide the group header rows and show the entries as one plain list.</param>
-    public ResultsTable(ScanReport report, bool flat = false)
+    public CleanListView(ScanReport report, bool flat = false)
     {
         _report = report;
         _flat = flat;
@@ -67,12 +72,21 @@ internal sealed class ResultsTable : Grid
             _expanded.Add(report.Groups[0]);
         }
 
-        var card = new StackPanel();
-        card.Children.Add(Header());
-        card.Children.Add(Divider());
-        card.Children.Add(_body);
-        card.Children.Add(Divider());
-        card.Children.Add(Footer());
+        // The body scrolls between the fixed header and footer; a short result keeps the card short.
+        VerticalAlignment = VerticalAlignment.Top;
+        var card = new Grid();
+        UIElement[] parts =
+        [
+            Header(), Divider(),
+            new ScrollViewer { Content = _body, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled, VerticalScrollBarVisibility = ScrollBarVisibility.Auto },
+            Divider(), Footer(),
+        ];
+        foreach (UIElement part in parts)
+        {
+            card.RowDefinitions.Add(new RowDefinition { Height = part is ScrollViewer ? new GridLength(1, GridUnitType.Star) : GridLength.Auto });
+            Grid.SetRow((FrameworkElement)part, card.Children.Count);
+            card.Children.Add(part);
+        }
 
         Children.Add(new Border
         {
@@ -139,7 +153,7 @@ internal sealed class ResultsTable : Grid
         allButton.HorizontalAlignment = HorizontalAlignment.Left;
         allButton.Click += (_, _) =>
         {
-            IReadOnlyList<ScanEntry> every = _report.Groups.SelectMany(group => group.Entries).ToList();
+            IReadOnlyList<ScanEntry> every = Selectable(_report.Groups.SelectMany(group => group.Entries));
             // Flipping follows one rule: if every entry is already ticked, all are cleared;
             // otherwise all are ticked. With no entries, All is true, so the result is "clear",
             // which changes nothing.
@@ -172,10 +186,12 @@ internal sealed class ResultsTable : Grid
         return footer;
     }
 
+    /// <summary>Skipped entries are shown for what they are, but can never be ticked.</summary>
+    private static List<ScanEntry> Selectable(IEnumerable<ScanEntry> entries) => entries.Where(entry => !entry.Skipped).ToList();
+
     private static Ui.CheckState StateOf(IEnumerable<ScanEntry> entries)
     {
-        // Materialised once, so Count and the Selected scan don't enumerate a lazy sequence twice.
-        IList<ScanEntry> list = entries as IList<ScanEntry> ?? entries.ToList();
+        IList<ScanEntry> list = Selectable(entries);
         if (list.Count == 0)
         {
             return Ui.CheckState.Off;
@@ -203,6 +219,7 @@ internal sealed class ResultsTable : Grid
     {
         _body.Children.Clear();
         _updaters.Clear();
+        _slots.Clear();
 
         // This covers both no groups and groups that are all empty. The loop below then adds
         // nothing, because empty groups are skipped along with their dividers.
@@ -270,8 +287,8 @@ internal sealed class ResultsTable : Grid
         check.HorizontalAlignment = HorizontalAlignment.Left;
         check.Click += (_, _) =>
         {
-            bool value = !group.Entries.All(entry => entry.Selected);
-            foreach (ScanEntry entry in group.Entries)
+            bool value = !Selectable(group.Entries).All(entry => entry.Selected);
+            foreach (ScanEntry entry in Selectable(group.Entries))
             {
                 entry.Selected = value;
             }
@@ -320,17 +337,34 @@ internal sealed class ResultsTable : Grid
         var mark = new Ui.CheckMark(18);
         mark.Set(entry.Selected ? Ui.CheckState.On : Ui.CheckState.Off);
 
-        var path = Ui.Text(Ui.ShortPath(entry.Path), 12.5, entry.Selected ? 0.88 : 0.5);
+        var slot = new Grid();
+        slot.Children.Add(mark);
+        _slots[entry.Path] = slot;
+
+        var path = Ui.Text(entry.Title ?? Ui.ShortPath(entry.Path), 12.5, entry.Selected ? 0.88 : 0.5);
+
+        var line = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
+        if (!string.IsNullOrEmpty(entry.IconPath))
+        {
+            line.Children.Add(ShellIcon.View(entry.IconPath, entry.Title ?? "", 18));
+        }
+
+        line.Children.Add(path);
+        foreach (UIElement flag in Flags(entry))
+        {
+            line.Children.Add(flag);
+        }
 
         var name = new StackPanel { Spacing = 2 };
         name.VerticalAlignment = VerticalAlignment.Center;
         name.Padding = new Thickness(0, 5, 0, 5);
-        name.Children.Add(path);
-        // The detail line appears only when it adds something beyond the path already shown above
-        // it.
-        if (!string.IsNullOrEmpty(entry.Detail) && entry.Detail != entry.Path)
+        name.Children.Add(line);
+        // A titled entry shows its path below; otherwise the detail line appears only when it adds
+        // something beyond the path already shown above it.
+        string? below = entry.Title is not null ? Ui.ShortPath(entry.Path) : entry.Detail;
+        if (!string.IsNullOrEmpty(below) && below != entry.Path)
         {
-            name.Children.Add(Ui.Text(entry.Detail, 11, 0.42));
+            name.Children.Add(Ui.Text(below, 11, 0.42));
         }
 
         var size = Ui.Number(ByteText.Format(entry.Bytes), 12.5, Ui.White(entry.Selected ? 0.82 : 0.45), FontWeights.Medium);
@@ -344,7 +378,7 @@ internal sealed class ResultsTable : Grid
 
         // NaN height lets the row grow when a detail line is present. MinHeight keeps rows without
         // one at a steady size.
-        Grid row = Columns(mark, name, size, double.NaN);
+        Grid row = Columns(slot, name, size, double.NaN);
         row.MinHeight = 38;
 
         // The transparent background still takes pointer input, so the whole row width is
@@ -356,6 +390,11 @@ internal sealed class ResultsTable : Grid
         host.PointerExited += (_, _) => host.Background = Ui.Br(Windows.UI.Color.FromArgb(0, 0, 0, 0));
         host.Click += (_, _) =>
         {
+            if (entry.Skipped)
+            {
+                return;
+            }
+
             entry.Selected = !entry.Selected;
             // Ticking does not rebuild. The updaters repaint this row, its group's mixed state and
             // the header, so the rows stay where they are.
@@ -365,5 +404,76 @@ internal sealed class ResultsTable : Grid
 
         ToolTipService.SetToolTip(host, entry.Path);
         return host;
+    }
+
+    /// <summary>Why an entry stands apart: its badge (in use, waiting on rights), and what removing
+    /// it cannot undo, explained when the pointer rests on the mark.</summary>
+    private static IEnumerable<UIElement> Flags(ScanEntry entry)
+    {
+        if (entry.Badge is not null)
+        {
+            yield return Flag(Ui.Badge(Loc.L(entry.Badge), entry.Skipped ? Ui.Gold : Ui.Green), null);
+        }
+
+        if (entry.Reinstall)
+        {
+            yield return Flag(Ui.Badge(Loc.L("需重装"), Ui.Orange), Loc.L("删除后，对应项目需要重新安装依赖或重新构建才能运行。"));
+        }
+
+        if (entry.Risk is not null)
+        {
+            yield return Flag(Ui.Badge(Loc.L("有风险"), Ui.Red), entry.Risk);
+        }
+    }
+
+    private static Border Flag(Border badge, string? tip)
+    {
+        badge.VerticalAlignment = VerticalAlignment.Center;
+        if (tip is not null)
+        {
+            ToolTipService.SetToolTip(badge, tip);
+        }
+
+        return badge;
+    }
+
+    /// <summary>Locks the table and marks each entry the cleanup will take as pending.</summary>
+    public void BeginCleaning()
+    {
+        Locked = true;
+        _finished = 0;
+        foreach (ScanEntry entry in _report.Groups.SelectMany(group => group.Entries))
+        {
+            if (entry.Selected && !entry.Skipped)
+            {
+                Mark(entry.Path, TableParts.PendingDot());
+            }
+        }
+    }
+
+    /// <summary>Marks each entry the cleanup has finished: a check when it went, a cross when not.</summary>
+    public void UpdateCleaning(Relay relay)
+    {
+        foreach (ScanProgress step in relay.RowsFrom(_finished))
+        {
+            _finished++;
+            if (step.Failed is { } failed)
+            {
+                Mark(step.Path, failed ? Ui.Icon("xmark.circle", 15, Ui.Br(Ui.Red), 2) : TableParts.CheckBadge());
+            }
+        }
+    }
+
+    private void Mark(string path, FrameworkElement mark)
+    {
+        if (!_slots.TryGetValue(path, out Grid? slot))
+        {
+            return;
+        }
+
+        mark.HorizontalAlignment = HorizontalAlignment.Left;
+        mark.VerticalAlignment = VerticalAlignment.Center;
+        slot.Children.Clear();
+        slot.Children.Add(mark);
     }
 }
