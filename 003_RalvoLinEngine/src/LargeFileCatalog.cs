@@ -10,6 +10,14 @@ public static class LargeFileCatalog
         (LargeFileKind.Music, [".mp3", ".flac", ".wav", ".m4a", ".aac", ".ogg", ".wma", ".ape"]),
         (LargeFileKind.Document, [".pdf", ".doc", ".docx", ".xls", ".xlsx", ".ppt", ".pptx", ".txt", ".epub", ".csv"]));
 
+    /// <summary>The row for one file: when it was last used, read from disk, and its kind.</summary>
+    public static LargeFileItem Describe(string path, long bytes)
+    {
+        var info = new FileInfo(path);
+        var used = info.LastAccessTime > info.LastWriteTime ? info.LastAccessTime : info.LastWriteTime;
+        return new LargeFileItem(path, bytes, used, KindOf(path));
+    }
+
     public static LargeFileKind KindOf(string path) =>
         Kinds.GetValueOrDefault(Path.GetExtension(path), LargeFileKind.Other);
 
