@@ -183,12 +183,13 @@ static class FeaturePages
                 VerticalScrollBarVisibility = ScrollBarVisibility.Auto
             },
             new Grid { Height = 12 });
-        // 只在这一页存活期间刷新；离开页面即停
+        // 只在这一页显示期间刷新；离开页面即停，回到页面再开
         var timer = window.DispatcherQueue.CreateTimer();
         timer.Interval = TimeSpan.FromSeconds(2.5);
         timer.Tick += (_, _) => Refresh();
         timer.Start();
         page.Unloaded += (_, _) => timer.Stop();
+        page.Loaded += (_, _) => timer.Start();
         // Fills the page once immediately instead of waiting for the first 2.5 s tick.
         Refresh();
         return page;
@@ -274,7 +275,8 @@ static class FeaturePages
         // Changed may be raised off the UI thread, so the refresh is marshalled through the page's
         // dispatcher.
         void OnChanged() => page.DispatcherQueue.TryEnqueue(() => RefreshState());
-        AppServices.Current.Changed += OnChanged;
+        // Subscribed each time the page is shown, since Unloaded below drops the subscription.
+        page.Loaded += (_, _) => { AppServices.Current.Changed += OnChanged; RefreshState(); };
         // Unsubscribing on Unloaded keeps the shared service from holding this page and updating
         // controls that are no longer shown.
         page.Unloaded += (_, _) => AppServices.Current.Changed -= OnChanged;

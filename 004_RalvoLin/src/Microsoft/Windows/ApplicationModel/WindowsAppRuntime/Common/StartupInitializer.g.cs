@@ -27,3 +27,14 @@ namespace Microsoft.Windows.Foundation.UndockedRegFreeWinRTCS
         }
     }
 }
+namespace Microsoft.Windows.Foundation.UndockedRegFreeWinRTCS
+{
+    /// <summary>
+    /// Copied from UndockedRegFreeWinRT-AutoInitializer.cs
+    /// </summary>
+    internal static class NativeMethods
+    {
+        [global::System.Runtime.InteropServices.DllImport("Microsoft.WindowsAppRuntime.dll", CharSet = global::System.Runtime.InteropServices.CharSet.Unicode, ExactSpelling = true)]
+        internal static extern int WindowsAppRuntime_EnsureIsLoaded();
+    }
+}
