@@ -52,6 +52,36 @@ public sealed class ActivationTests : IDisposable
     }
 
     [Fact]
+    public async Task RefusedTrialActivatesNothing()
+    {
+        var model = Model(() => Json(HttpStatusCode.Forbidden, """{"code":"refresh_refused","error":"no"}"""), Store());
+        await model.LoadTrialOfferAsync();
+        Assert.Null(model.TrialOffer);
+        Assert.Null(model.ActionIssue);
+        await model.ClaimTrialAsync();
+        Assert.Equal(new ActivationIssue(ActivationIssueKind.Server, 403, "refresh_refused"), model.ActionIssue);
+        Assert.False(model.IsActive);
+        Assert.All(_requests, request => Assert.Equal("/apps/ralvolin/app/auth/refresh", request.RequestUri!.AbsolutePath));
+    }
+
+    [Fact]
+    public async Task UpdateCheckReadsTheReleaseAndTakesOnlyJsonTrue()
+    {
+        var answers = new Queue<string>([
+            """{"data":{"latest_version":"2.1.0","update_available":true,"url":"https://example.com/r.exe"}}""",
+            """{"data":{"latest_version":"2.1.0","update_available":"true","url":"ftp://example.com/r.exe"}}""",
+        ]);
+        var client = new FestClient(Server, Device, new HttpClient(new Answering(request =>
+        {
+            _requests.Add(request);
+            return Json(HttpStatusCode.OK, answers.Dequeue());
+        })));
+        Assert.Equal(new ReleaseInfo("2.1.0", true, new Uri("https://example.com/r.exe")), await client.LatestReleaseAsync("1.0 beta", "windows"));
+        Assert.Equal(new ReleaseInfo("2.1.0", false, null), await client.LatestReleaseAsync("1.0", "windows"));
+        Assert.Equal("?platform=windows&version=1.0%20beta", _requests[0].RequestUri!.Query);
+    }
+
+    [Fact]
     public async Task UnreachableServerGivesUnreachable()
     {
         var model = Model(() => throw new HttpRequestException("down"), Store());
