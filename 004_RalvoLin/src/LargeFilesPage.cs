@@ -22,8 +22,6 @@ sealed class LargeFilesPage
     readonly ContentControl _top = new() { HorizontalContentAlignment = HorizontalAlignment.Stretch };
     readonly ScopePicker _scope = new();
     readonly HashSet<string> _selected = new(StringComparer.OrdinalIgnoreCase);
-    /// <summary>Repaints one visible row by its path, so a selection never rebuilds the list.</summary>
-    readonly Dictionary<string, Action> _applyRow = new(StringComparer.OrdinalIgnoreCase);
 
     List<LargeFileItem> _files = new();
     List<LargeFileItem> _visible = new();
@@ -81,7 +79,6 @@ sealed class LargeFilesPage
         _files = new();
         _visible = new();
         _selected.Clear();
-        _applyRow.Clear();
         if (_list is not null) _list.ItemsSource = null;
         _list = null;
         _relay = new();
@@ -328,7 +325,6 @@ sealed class LargeFilesPage
 
     UIElement Results()
     {
-        _applyRow.Clear();
         var board = new Grid { RowSpacing = 12, Padding = new Thickness(32, 0, 32, 8) };
         board.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         board.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
@@ -394,7 +390,6 @@ sealed class LargeFilesPage
     void RefreshVisible()
     {
         _visible = Arrange();
-        _applyRow.Clear();
         if (_list is not null) _list.ItemsSource = _visible;
         if (_summary is not null)
             _summary.Text = Loc.L("{0} 个文件 · {1}", _visible.Count, ByteText.Format(_visible.Sum(file => file.Bytes)));
@@ -406,8 +401,7 @@ sealed class LargeFilesPage
     void OnRowContainer(ListViewBase sender, ContainerContentChangingEventArgs args)
     {
         var file = (LargeFileItem)args.Item;
-        if (args.InRecycleQueue) { _applyRow.Remove(file.Path); return; }
-        if (args.ItemContainer.ContentTemplateRoot is not Grid cell) return;
+        if (args.InRecycleQueue || args.ItemContainer.ContentTemplateRoot is not Grid cell) return;
         var body = new StackPanel();
         body.Children.Add(FileRow(file));
         body.Children.Add(TableParts.Divider(74));
@@ -477,7 +471,6 @@ sealed class LargeFilesPage
             RefreshChrome();
         };
         FileReview.AttachFileMenu(box, file.Path);
-        _applyRow[file.Path] = Paint;
         Paint();
         return box;
     }
