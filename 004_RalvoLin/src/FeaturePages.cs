@@ -189,7 +189,7 @@ static class FeaturePages
         timer.Tick += (_, _) => Refresh();
         timer.Start();
         page.Unloaded += (_, _) => timer.Stop();
-        page.Loaded += (_, _) => timer.Start();
+        page.Loaded += (_, _) => { timer.Start(); Refresh(); };
         // Fills the page once immediately instead of waiting for the first 2.5 s tick.
         Refresh();
         return page;

@@ -138,10 +138,12 @@ sealed class UninstallPage
                 var refresh = Ui.Pill(Loc.L("刷新"), "arrow.clockwise");
                 refresh.Click += (_, _) => _ = LoadAsync();
                 return Kit.TopBar(Title, refresh);
+            case Stage.Planning:
             case Stage.Plan:
             case Stage.Done:
                 var back = Ui.Pill(Loc.L("返回应用列表"), "chevron.left");
-                back.Click += (_, _) => ShowList();
+                // Leaving while leftovers are searched stops that search.
+                back.Click += (_, _) => { _planCts?.Cancel(); ShowList(); };
                 return Kit.TopBar(Title, back);
             default:
                 return Kit.TopBar(Title, null);
@@ -178,6 +180,7 @@ sealed class UninstallPage
         _cts?.Cancel();
         _cts = new();
         var token = _cts.Token;
+        _message = null;
         Go(Stage.Loading);
         try
         {
@@ -483,7 +486,10 @@ sealed class UninstallPage
         text.Children.Add(app);
         if (outcome.Uninstalled)
         {
-            var stats = Ui.Text(Loc.L("共处理 {0} 项，释放 {1}。残留文件已移到回收站。", outcome.Removed, ByteText.Format(outcome.FreedBytes)),
+            // Removed counts the app itself, so only more than one means leftovers were recycled.
+            var stats = Ui.Text(outcome.Removed > 1
+                    ? Loc.L("共处理 {0} 项，释放 {1}。残留文件已移到回收站。", outcome.Removed, ByteText.Format(outcome.FreedBytes))
+                    : Loc.L("共处理 {0} 项，释放 {1}。", outcome.Removed, ByteText.Format(outcome.FreedBytes)),
                 13.5, 0.7, wrap: true);
             stats.Margin = new Thickness(0, 14, 0, 0);
             text.Children.Add(stats);
