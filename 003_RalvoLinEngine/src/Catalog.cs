@@ -296,11 +296,10 @@ public sealed class CleanCatalog
         public List<string>? MusicExtensions { get; set; }
         public List<string>? VideoExtensions { get; set; }
         /// <summary>
-        /// Plain long, not nullable, so an absent key reads as 0 rather than being distinguishable
-        /// from an explicit 0.
+        /// An absent key keeps the catalog's own default, 8 MiB for music and 50 MiB for video.
         /// </summary>
-        public long MusicMinBytes { get; set; }
-        public long VideoMinBytes { get; set; }
+        public long MusicMinBytes { get; set; } = 8388608L;
+        public long VideoMinBytes { get; set; } = 52428800L;
         public string? LogNamePattern { get; set; }
         public List<GamePlatform>? GamePlatforms { get; set; }
     }

@@ -259,7 +259,10 @@ public sealed class GameCleanupEngine(CleanCatalog catalog)
         {
             string path = Path.Combine(steam, file);
             if (!File.Exists(path)) continue;
-            string text = File.ReadAllText(path);
+            string text;
+            // A locked or unreadable file lists no libraries rather than ending the scan.
+            try { text = File.ReadAllText(path); }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { continue; }
             foreach (Match match in Regex.Matches(text, "\"path\"\\s+\"((?:\\\\.|[^\"])*)\""))
             {
                 // VDF escapes backslashes, so `D:\\SteamLibrary` has to become `D:\SteamLibrary`.
@@ -280,8 +283,9 @@ public sealed class GameCleanupEngine(CleanCatalog catalog)
                 if (!Directory.Exists(common)) continue;
                 foreach (NativeFind.Item item in NativeFind.Enumerate(common))
                 {
-                    // Steamworks Shared holds shared redistributables, not a game.
-                    if (!item.IsDirectory || item.Name.Equals("Steamworks Shared", StringComparison.OrdinalIgnoreCase)) continue;
+                    // Steamworks Shared holds shared redistributables, not a game; a junction leads
+                    // to a folder counted elsewhere.
+                    if (!item.IsDirectory || item.IsReparse || item.Name.Equals("Steamworks Shared", StringComparison.OrdinalIgnoreCase)) continue;
                     yield return MeasureGame(Path.Combine(common, item.Name), item.Name, platform.Title, cancellationToken, progress);
                 }
             }
@@ -296,10 +300,9 @@ public sealed class GameCleanupEngine(CleanCatalog catalog)
             foreach (string manifest in Directory.EnumerateFiles(manifests, "*.item"))
             {
                 JsonDocument document;
-                // Only malformed JSON is caught here, so an IO or access error on a manifest ends
-                // the enumeration.
+                // A malformed, locked or unreadable manifest is skipped, not the whole scan.
                 try { document = JsonDocument.Parse(File.ReadAllText(manifest)); }
-                catch (JsonException) { continue; }
+                catch (Exception ex) when (ex is JsonException or IOException or UnauthorizedAccessException) { continue; }
                 using (document)
                 {
                     JsonElement root = document.RootElement;

@@ -81,6 +81,8 @@ public static class NtfsMftReader
         int cpuWorkers = ScanParallel.CpuWorkers;
         var results = new List<MftFile>[cpuWorkers];
         var readOptions = new ParallelOptions { MaxDegreeOfParallelism = cpuWorkers, CancellationToken = cancellationToken };
+        var waiting = new Dictionary<ulong, MftFile>();
+        var extensionSizes = new Dictionary<ulong, long>();
         // Prefetch the first chunk; from then on chunk t+1 is read while chunk t
         // is parsed.
         var fetch = Task.Run(() => NativeVolume.ReadInto(handle, chunks[0].Offset, buffers[0], chunks[0].Length),
@@ -121,16 +123,33 @@ public static class NtfsMftReader
                     // The record number is the chunk's first record plus the record's place within
                     // the chunk.
                     var file = ParseSpan(current.AsSpan(i * recordBytes, recordBytes), sector, chunkFrn + (uint)i);
-                    // Extensions, nameless records and the dot entries are not files of their own.
-                    if (file is null || file.IsExtension || file.Name.Length == 0 || file.Name == "." || file.Name == "..") continue;
-                    // Empty files are dropped; folders stay.
-                    if (file.IsDirectory || file.LogicalSize != 0) found.Add(file);
+                    // Extensions, nameless records and the dot entries are not files of their own; an
+                    // extension holding the data is kept so its size can go to its base record.
+                    if (file is null || (file.IsExtension ? !file.HasData : file.Name.Length == 0 || file.Name == "." || file.Name == "..")) continue;
+                    // Empty files are dropped; folders stay, and so does a file whose data lies in an
+                    // extension.
+                    if (file.IsDirectory || file.LogicalSize != 0 || !file.HasData) found.Add(file);
                 }
             });
             // Emitted back on this thread, in volume order, so emit need not be thread-safe.
             foreach (var found in results)
                 if (found is not null)
-                    foreach (var file in found) emit(file);
+                    foreach (var file in found)
+                    {
+                        // A file whose data lies in an extension waits for it, whichever comes first;
+                        // one that never gets a size is dropped like any empty file.
+                        if (file.IsExtension)
+                        {
+                            if (waiting.Remove(file.Frn, out var owner)) { owner.LogicalSize = file.LogicalSize; emit(owner); }
+                            else extensionSizes[file.Frn] = file.LogicalSize;
+                        }
+                        else if (!file.IsDirectory && !file.HasData)
+                        {
+                            if (extensionSizes.Remove(file.Frn, out var size)) { file.LogicalSize = size; emit(file); }
+                            else waiting[file.Frn] = file;
+                        }
+                        else emit(file);
+                    }
         }
     }
 
@@ -237,7 +256,7 @@ public static class NtfsMftReader
     /// </summary>
     internal static bool ApplyFixup(Span<byte> record, int bytesPerSector)
     {
-        // Each stride is one sector; below 512 the offsets would not match NTFS layout.
+        // A sector below 512 bytes does not match NTFS layout.
         if (bytesPerSector < 512) return false;
         var arrayOffset = U16(record, 4);
         var arrayCount = U16(record, 6);
@@ -246,9 +265,9 @@ public static class NtfsMftReader
         var check = U16(record, arrayOffset);
         for (var sector = 1; sector < arrayCount; sector++)
         {
-            // The last two bytes of each sector hold the check value in place of the saved word;
-            // with 512-byte sectors, sector 1 ends at byte 510.
-            var end = sector * bytesPerSector - 2;
+            // The last two bytes of each 512-byte stride hold the check value in place of the saved
+            // word, whatever the disk's sector size; stride 1 ends at byte 510.
+            var end = sector * 512 - 2;
             if (end < 0 || end + 1 >= record.Length) return false;
             if (U16(record, end) != check) return false; // a torn write; this record is unreadable
             var original = U16(record, arrayOffset + sector * 2);

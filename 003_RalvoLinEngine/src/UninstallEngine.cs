@@ -176,12 +176,17 @@ public sealed class UninstallEngine
             });
             if (process is null)
                 return Array.Empty<InstalledApp>();
-            // Reading starts before the wait so a full output pipe cannot stall PowerShell until
-            // the timeout expires.
+            // Reading both pipes starts before the wait so a full pipe cannot stall PowerShell
+            // until the timeout expires.
             var reading = process.StandardOutput.ReadToEndAsync();
-            // After 25 seconds Store apps are left out entirely instead of being partly listed.
+            _ = process.StandardError.ReadToEndAsync();
+            // After 25 seconds PowerShell is stopped and Store apps are left out entirely instead
+            // of being partly listed.
             if (!process.WaitForExit(25_000))
+            {
+                process.Kill(entireProcessTree: true);
                 return Array.Empty<InstalledApp>();
+            }
             var output = reading.GetAwaiter().GetResult();
             if (string.IsNullOrWhiteSpace(output))
                 return Array.Empty<InstalledApp>();
@@ -423,15 +428,18 @@ public sealed class UninstallEngine
         outcome.FreedBytes += plan.AppBytes;
         var selected = plan.Automatic.Concat(plan.Personal).Where(entry => entry.Selected).ToList();
         // If the install folder survives the uninstaller, it is added unless it is protected or
-        // already selected.
+        // already selected. What survives was not freed by the uninstaller, so it counts only once
+        // it is recycled.
         if (app.InstallLocation.Length > 0 && !app.IsStore && Directory.Exists(app.InstallLocation) &&
             !Protection.IsProtected(app.InstallLocation) &&
             !selected.Any(entry => entry.Path.Equals(app.InstallLocation, StringComparison.OrdinalIgnoreCase)))
         {
+            var left = ParallelWalker.Measure(app.InstallLocation, null, cancellationToken);
+            outcome.FreedBytes -= Math.Min(left, plan.AppBytes);
             selected.Add(new ScanEntry
             {
                 Path = app.InstallLocation,
-                Bytes = ParallelWalker.Measure(app.InstallLocation, null, cancellationToken),
+                Bytes = left,
                 IsDirectory = true,
                 Detail = Loc.L("安装目录还在")
             });
@@ -544,8 +552,10 @@ public sealed class UninstallEngine
             if (end > 1)
                 return (command.Substring(1, end - 1), command[(end + 1)..].Trim());
         }
-        var space = command.IndexOf(' ');
-        // Unquoted commands split at the first space, so "u.exe /S /x" gives ("u.exe", "/S /x").
+        // An unquoted path may hold spaces, so the split is at the first space after ".exe", or at
+        // the first space when there is none: "u.exe /S /x" gives ("u.exe", "/S /x").
+        var exe = command.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
+        var space = command.IndexOf(' ', Math.Max(exe, 0));
         return space < 0 ? (command, "") : (command[..space], command[(space + 1)..].Trim());
     }
 }

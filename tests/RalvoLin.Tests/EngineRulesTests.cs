@@ -147,6 +147,7 @@ public sealed class EngineRulesTests
         Assert.Equal((@"C:\Program Files\A\unins000.exe", "/SILENT"), UninstallEngine.Split(@" ""C:\Program Files\A\unins000.exe"" /SILENT "));
         Assert.Equal(("MsiExec.exe", "/X{1234}"), UninstallEngine.Split("MsiExec.exe /X{1234}"));
         Assert.Equal(("u.exe", ""), UninstallEngine.Split("u.exe"));
+        Assert.Equal((@"C:\Program Files\A\uninst.exe", "/S"), UninstallEngine.Split(@"C:\Program Files\A\uninst.exe /S"));
         Assert.True(UninstallEngine.KeepsDataByDefault(new InstalledApp { Name = " 微信 " }));
         Assert.True(UninstallEngine.KeepsDataByDefault(new InstalledApp { Name = "Telegram Desktop 5.2" }));
         Assert.False(UninstallEngine.KeepsDataByDefault(new InstalledApp { Name = "Notepad++" }));
@@ -212,11 +213,14 @@ public sealed class EngineRulesTests
 
         var torn = (byte[])record.Clone();
         Put16(torn, 1022, 0x0008);
+        // The check values sit every 512 bytes whatever the disk's sector size.
+        var largeSectors = (byte[])record.Clone();
         var file = NtfsMftReader.Parse(record, 512, 42)!;
 
         Assert.Equal((42UL, 5UL, "a.txt", 1234L, false, true), (file.Frn, file.ParentFrn, file.Name, file.LogicalSize, file.IsDirectory, file.HasData));
         Assert.Equal(0xBEEF, BitConverter.ToUInt16(record, 510));
         Assert.Null(NtfsMftReader.Parse(torn, 512, 42));
+        Assert.Equal("a.txt", NtfsMftReader.Parse(largeSectors, 4096, 42)?.Name);
         Assert.Equal([(256L, 16L), (255L, 5L), (-1L, 8L)],
             NtfsMftReader.ParseRuns([0x21, 0x10, 0x00, 0x01, 0x11, 0x05, 0xFF, 0x01, 0x08, 0x00]));
     }

@@ -16,6 +16,7 @@ public sealed class LocalizationTests
             Loc.Use(AppLanguage.French);
             Assert.Equal("Recycle Bin", Loc.L("回收站"));
             Assert.Equal("没有翻译的 2", Loc.L("没有翻译的 {0}", 2));
+            Assert.Equal("回收站", Loc.In(AppLanguage.SimplifiedChinese, "回收站"));
         }
         finally
         {

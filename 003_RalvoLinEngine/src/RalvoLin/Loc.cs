@@ -58,7 +58,7 @@ public static class Loc
         Empty, Empty);
 
     /// <summary>Read the saved choice and enter that language.</summary>
-    public static void Initialize() => Apply(ReadPreference(), notify: false);
+    public static void Initialize() => Apply(Preference = ReadPreference(), notify: false);
 
     /// <summary>Switch language, remember the choice, and notify listeners.</summary>
     public static void SetPreference(AppLanguage preference)
@@ -69,14 +69,15 @@ public static class Loc
             return;
         // The language is applied before saving, so listeners see it even when the file write
         // fails.
+        Preference = preference;
         Apply(preference, notify: true);
         WritePreference(preference);
     }
 
     private static void Apply(AppLanguage preference, bool notify)
     {
-        // Preference is set on every path, including Use, which saves nothing.
-        Preference = preference;
+        // Preference is set by Initialize and SetPreference only, so Use, which saves nothing,
+        // leaves the saved choice alone.
         var language = Resolve(preference);
         // The source language has no table of its own - its strings are the keys.
         var table = language == AppLanguage.SimplifiedChinese
@@ -142,8 +143,9 @@ public static class Loc
         var key = Key(source);
         IReadOnlyDictionary<string, string> table = language == AppLanguage.SimplifiedChinese
             ? Empty : Load(AppLanguages.Code(language));
-        // When the language is English its table was already searched.
-        if (!table.TryGetValue(key, out var template) && language != AppLanguage.English)
+        // When the language is English its table was already searched; Simplified Chinese needs
+        // no fallback because its keys are the text.
+        if (!table.TryGetValue(key, out var template) && language is not (AppLanguage.English or AppLanguage.SimplifiedChinese))
             Load(AppLanguages.Code(AppLanguage.English)).TryGetValue(key, out template);
         // TryGetValue leaves template null on a miss, which also covers English having no entry.
         if (template == null)
