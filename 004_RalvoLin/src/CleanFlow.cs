@@ -29,7 +29,7 @@ sealed class CleanFlow
 
     Stage _current = Stage.Welcome;
     CancellationTokenSource? _cts;
-    // 页面空闲时释放视图和结果；释放后不再更新界面。
+    // 页面空闲时释放视图和结果；释放后直到再次显示都不再更新界面。
     bool _released;
     ScanReport? _report;
     CleanResult? _result;
@@ -59,7 +59,7 @@ sealed class CleanFlow
             // first load or the page was released, so the welcome page is built. Otherwise the
             // view is kept, and the timer is restarted because Unloaded stopped it mid-scan or
             // mid-clean.
-            if (_stage.Content == null) { Go(Stage.Welcome, fade: true); return; }
+            if (_stage.Content == null) { _released = false; Go(Stage.Welcome, fade: true); return; }
             if (_current is Stage.Scanning or Stage.Cleaning) StartTimer();
         };
     }
@@ -87,7 +87,7 @@ sealed class CleanFlow
     // ----- 阶段切换 -----
     void Go(Stage stage, bool fade = true)
     {
-        // Once released, no stage change rebuilds the views.
+        // Once released, no stage change rebuilds the views until the page is loaded again.
         if (_released) return;
         _current = stage;
         _timer?.Stop();
@@ -416,6 +416,9 @@ sealed class CleanFlow
             // locations stay skipped.
             try { items = await _spec.Authorize(CancellationToken.None); }
             catch (Exception ex) when (ex is IOException or System.Text.Json.JsonException or InvalidOperationException) { }
+            // A restart or release while authorizing dropped the report, so there is nothing left
+            // to merge into.
+            if (_report is null) return;
             if (items is null)
             {
                 _message = Loc.L("没有获得管理员授权，这些位置仍然跳过。");

@@ -323,7 +323,7 @@ static class FileReview
         }
         // The illustration is passed as the right-hand element, and the text column is the left
         // one.
-        return SideBySide(Ui.IllustrationView(Ui.IllustrationKey(illustration), 270, Ui.IllustrationMode.Done), text);
+        return SideBySide(text, Ui.IllustrationView(Ui.IllustrationKey(illustration), 270, Ui.IllustrationMode.Done));
     }
 
     /// Removes the chosen files. Files are removed one at a time so a file that won't remove

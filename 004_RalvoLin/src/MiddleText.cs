@@ -95,9 +95,9 @@ internal sealed class MiddleText : Grid
         }
 
         // Starts from a proportional guess of how many characters fit, one below it to leave room
-        // for the ellipsis, never fewer than 5. Example: 200 characters measuring 800 wide in a
-        // 300-wide box gives 200*300/800-1 = 74.
-        var keep = Math.Max(5, (int)(_full.Length * width / _fullWidth) - 1);
+        // for the ellipsis, never fewer than 5 nor more than the text holds. Example: 200
+        // characters measuring 800 wide in a 300-wide box gives 200*300/800-1 = 74.
+        var keep = Math.Min(_full.Length, Math.Max(5, (int)(_full.Length * width / _fullWidth) - 1));
         // At most four measured tries; if the text still overflows after them, the last candidate
         // stays shown and the inner TextBlock's character trimming cuts the tail.
         for (var i = 0; i < 4; i++)

@@ -45,7 +45,7 @@ internal sealed class OptimizeFlow
         {
             // Empty content means either the first load or a page cleared by ReleaseIdle;
             // otherwise the timer stopped on Unloaded is resumed only while running.
-            if (_stage.Content == null) Go(Stage.Welcome);
+            if (_stage.Content == null) { _released = false; Go(Stage.Welcome); }
             else if (_current == Stage.Running) _timer?.Start();
         };
     }
@@ -56,7 +56,7 @@ internal sealed class OptimizeFlow
     private void ReleaseIdle()
     {
         // Idempotent: a second call does nothing. After release, Go refuses to switch stages, so
-        // the page stays blank.
+        // the page stays blank until Loaded builds it again.
         if (_released) return;
         _released = true;
         // Cancels a run in progress; RunAsync then ends through its catch blocks, whose Go calls

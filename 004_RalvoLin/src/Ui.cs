@@ -75,8 +75,10 @@ internal static class Ui
     {
         var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
         // The match ignores case because Windows paths do. For example, "C:\Users\a\Desktop"
-        // becomes "~\Desktop". If no profile folder is found, the path is returned as given.
-        return string.IsNullOrEmpty(home) || !path.StartsWith(home, StringComparison.OrdinalIgnoreCase) ? path : "~" + path[home.Length..];
+        // becomes "~\Desktop", while a sibling such as "C:\Users\ab" stays as it is. If no
+        // profile folder is found, the path is returned as given.
+        return string.IsNullOrEmpty(home) || !path.StartsWith(home, StringComparison.OrdinalIgnoreCase)
+               || path.Length > home.Length && path[home.Length] is not ('\\' or '/') ? path : "~" + path[home.Length..];
     }
 
     /// <summary>Stroke-icon name for a feature id.</summary>
@@ -1064,11 +1066,11 @@ internal static class Ui
         {
             bool phaseChanged = phase != _phase;
             _phase = phase;
-            // The arc is rebuilt only when the value moves more than 0.002 from the value of the
-            // previous call. This avoids tearing down and recreating the ring paths on every tiny
-            // progress tick. _value is still updated on every call.
+            // The arc is rebuilt only when the value moves more than 0.002 from the value last
+            // drawn. This avoids tearing down and recreating the ring paths on every tiny
+            // progress tick, while many small steps still add up to a redraw.
             bool arcChanged = Math.Abs(value - _value) > 0.002;
-            _value = value;
+            if (phaseChanged || arcChanged) _value = value;
             _label.Text = title;
             // A phase change always rebuilds. Within the same phase, only a determinate arc
             // depends on the value, so Idle and Indeterminate ignore value changes.

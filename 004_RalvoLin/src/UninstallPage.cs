@@ -504,8 +504,8 @@ sealed class UninstallPage
         back.Margin = new Thickness(0, 24, 0, 0);
         back.Click += (_, _) => ShowList();
         text.Children.Add(back);
-        return FileReview.SideBySide(Ui.IllustrationView(Ui.IllustrationKey("uninstall"), 270,
-            Ui.IllustrationMode.Done), text);
+        return FileReview.SideBySide(text, Ui.IllustrationView(Ui.IllustrationKey("uninstall"), 270,
+            Ui.IllustrationMode.Done));
     }
 
     enum Stage { Loading, List, Planning, Plan, Working, Done }
