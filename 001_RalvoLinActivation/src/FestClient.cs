@@ -56,8 +56,7 @@ public sealed class FestClient : IActivationService
                 {
                     throw ServerException.InvalidResponse();
                 }
-                // The token check above guarantees rotatedToken is non-empty here.
-                return new ActivationSync(new ActivationGrant(ParseEnvelope(license), rotatedToken!), trial);
+                return new ActivationSync(new ActivationGrant(ParseEnvelope(license), rotatedToken), trial);
             case "inactive":
                 // Inactive is only believed when no token was sent and the server returned neither
                 // license nor token, so a device holding a token never reads inactive as losing

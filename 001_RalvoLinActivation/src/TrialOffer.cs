@@ -7,7 +7,7 @@ namespace RalvoLin.Activation;
 public sealed record TrialOffer(bool Available, int Days);
 
 /// <summary>
-/// 一次向服务器发起 refresh 的结果。Grant is null when the server reported the device inactive
+/// The result of one refresh request to the server. Grant is null when the server reported the device inactive
 /// and no license was received.
 /// </summary>
 public sealed record ActivationSync(ActivationGrant? Grant, TrialOffer Trial);
