@@ -89,9 +89,9 @@ public static class AdminClean
                 foreach (ScanEntry entry in entries)
                 {
                     result.Failed++;
-                    // 1223 is the exit code taken to mean the prompt was declined; only then does
-                    // the failure line say so, otherwise just the path is listed.
-                    result.Failures.Add(code == 1223 ? Loc.L("{0} (没有获得管理员授权)", entry.Path) : entry.Path);
+                    // Only a declined prompt makes the failure line say so; otherwise just the path
+                    // is listed.
+                    result.Failures.Add(code == Elevated.Declined ? Loc.L("{0} (没有获得管理员授权)", entry.Path) : entry.Path);
                     progress?.Report(new ScanProgress(entry.Path, null, result.Deleted, null, null, true));
                 }
                 return result;

@@ -15,8 +15,7 @@ internal static class NativeFind
     /// Recall-on-open, recall-on-access and offline attributes mark entries whose data is not held
     /// locally.
     /// </summary>
-    public const FileAttributes CloudMask =
-        (FileAttributes)0x00040000 | (FileAttributes)0x00400000 | FileAttributes.Offline;
+    public const FileAttributes CloudMask = CloudFiles.OnlineMask;
 
     private static EnumerationOptions Create(FileAttributes skip) => new()
     {

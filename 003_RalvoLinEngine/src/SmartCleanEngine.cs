@@ -2,7 +2,7 @@ using System.IO;
 
 namespace RalvoLin.Engine;
 
-/// <summary>智能清理:机制由内建目录目录表驱动。</summary>
+/// <summary>智能清理:机制由内建目录表驱动。</summary>
 public sealed class SmartCleanEngine
 {
     private readonly CleanCatalog _catalog;
@@ -117,7 +117,7 @@ public sealed class SmartCleanEngine
             if (target.RequiresAdmin && !elevated)
             {
                 report.Notes.Add(Loc.L("{0}需要管理员权限，这次先跳过。", target.Title));
-                group.Entries.Add(ScanEntry.Skip(FirstPath(target), target.Title, "需要管理员权限"));
+                group.Entries.Add(ScanEntry.Skip(FirstPath(target), target.Title, AdminClean.Badge));
                 continue;
             }
 
