@@ -209,10 +209,9 @@ public sealed class VolumeSnapshot
             // Every record has a node from the first pass, so this guard only matters for a record
             // whose number repeats in the list; the later record's node is the one kept.
             if (!nodes.TryGetValue(file.Frn, out var node)) continue;
-            // Attribute 0x400 is FileAttributes.ReparsePoint. A child whose parent is a reparse
-            // point is left unattached, so it and its subtree never reach the root and are not
-            // counted.
-            if (nodes.TryGetValue(file.ParentFrn, out var parent) && (parent.Attributes & 0x400) == 0)
+            // A child whose parent is a reparse point is left unattached, so it and its subtree
+            // never reach the root and are not counted.
+            if (nodes.TryGetValue(file.ParentFrn, out var parent) && (parent.Attributes & NtfsMftReader.FileAttributeReparsePoint) == 0)
             {
                 node.Parent = parent;
                 parent.Children.Add(node);
@@ -254,8 +253,7 @@ public sealed class VolumeSnapshot
             {
                 // Files and folders held online are dropped before anything is read, so the walk
                 // never triggers a download.
-                if ((entry.Attributes & (FileAttributes.Offline
-                                         | (FileAttributes)0x00400000 | (FileAttributes)0x00040000)) != 0) return;
+                if ((entry.Attributes & NativeFind.CloudMask) != 0) return;
 
                 if (entry.IsDirectory)
                 {
@@ -284,7 +282,7 @@ public sealed class VolumeSnapshot
                     node.Children.Add(new Node
                     {
                         Name = entry.FileName.ToString(), Own = length,
-                        Attributes = (uint)(int)entry.Attributes
+                        Attributes = (uint)entry.Attributes
                     });
                 else if (length > 0)
                 {
@@ -345,14 +343,14 @@ public sealed class VolumeSnapshot
 
         foreach (var child in node.Children)
         {
-            var child_path = path.EndsWith('\\') ? path + child.Name : path + "\\" + child.Name;
+            var childPath = path.EndsWith('\\') ? path + child.Name : path + "\\" + child.Name;
             // Exclusion is passed down, so once a folder is excluded everything beneath it is too.
             // The drive and profile checks only apply to the root's direct children.
-            var child_excluded = excluded
+            var childExcluded = excluded
                 || child.Name.StartsWith('$')       // $RECYCLE.BIN, $WinREAgent, $Snapshot …
                 || (child.IsDirectory && child.Name == ".git") // VCS object store
                 || (atRoot && snapshot.IsTopSkipped(child.Name));
-            Assign(child, child_path, snapshot, child_excluded, false);
+            Assign(child, childPath, snapshot, childExcluded, false);
         }
     }
 
