@@ -143,8 +143,8 @@ public sealed class CleanCatalog
     public IReadOnlyList<string> MusicExtensions { get; init; } = Array.Empty<string>();
     public IReadOnlyList<string> VideoExtensions { get; init; } = Array.Empty<string>();
     /// <summary>
-    /// 8388608 is 8 MiB and 52428800 is 50 MiB; these defaults apply only when the object is built
-    /// without Load.
+    /// 8388608 is 8 MiB and 52428800 is 50 MiB; Load keeps them for a key the catalog file leaves
+    /// out.
     /// </summary>
     public long MusicMinBytes { get; init; } = 8388608L;
     public long VideoMinBytes { get; init; } = 52428800L;

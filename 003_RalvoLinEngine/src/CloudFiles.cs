@@ -148,7 +148,7 @@ public static class CloudFiles
 
         // Google Drive's default "Stream files" mode mounts its content on its own drive but
         // registers no sync root key, so fixed drives whose label says so are added as roots.
-        foreach (DriveInfo drive in SafeDrives())
+        foreach (DriveInfo drive in StreamDrives())
             found.Add(drive.RootDirectory.FullName.TrimEnd('\\'));
         // A snapshot array is returned, so readers of Roots never see the set change.
         return [.. found];
@@ -158,7 +158,7 @@ public static class CloudFiles
     /// Fixed drives whose volume label Google Drive uses for a stream mount. Matches on the label
     /// rather than assuming a letter, because the letter changes per install.
     /// </summary>
-    private static IEnumerable<DriveInfo> SafeDrives()
+    private static IEnumerable<DriveInfo> StreamDrives()
     {
         // Failure to list drives yields no stream drives rather than failing discovery.
         DriveInfo[] drives;
@@ -210,9 +210,9 @@ public static class CloudFiles
             if (key is null) return;
             // Each subkey is one registered provider; only its UserSyncRoots values hold folder
             // paths.
-            foreach (string driveKey in key.GetSubKeyNames())
+            foreach (string provider in key.GetSubKeyNames())
             {
-                using RegistryKey? roots = key.OpenSubKey(driveKey + @"\UserSyncRoots");
+                using RegistryKey? roots = key.OpenSubKey(provider + @"\UserSyncRoots");
                 if (roots is null) continue;
                 foreach (string valueName in roots.GetValueNames())
                     if (roots.GetValue(valueName) is string value) Add(found, value, profile);

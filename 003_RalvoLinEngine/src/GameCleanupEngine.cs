@@ -14,7 +14,7 @@ public sealed class GameCleanupEngine(CleanCatalog catalog)
     /// Set once from the constructor; every scan and GameDirectories read platform definitions
     /// through it.
     /// </summary>
-    private CleanCatalog _catalog = catalog;
+    private readonly CleanCatalog _catalog = catalog;
 
     /// <summary>
     /// Runs the scan off the calling thread. A null category means both installed games and

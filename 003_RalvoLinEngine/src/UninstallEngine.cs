@@ -364,7 +364,7 @@ public sealed class UninstallEngine
     // Program data and caches are safe to recommend, but user data stays an explicit choice.
     public const long LargeDataBytes = 500L * 1024 * 1024;
 
-    // Names the same product across centers is safe. One-letter publisher
+    // Folder names too common to stand for one product. One-letter publisher
     // names or version fragments must never enlarge a removal plan.
     private static readonly HashSet<string> GenericFolders = new(StringComparer.OrdinalIgnoreCase)
     {
