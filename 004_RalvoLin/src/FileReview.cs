@@ -8,8 +8,7 @@ using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Media;
 using Windows.Foundation;
 
-using  RalvoLin.Engine;
-using D = RalvoLin.Ui;
+using RalvoLin.Engine;
 
 namespace RalvoLin;
 
@@ -27,7 +26,7 @@ static class FileReview
     {
         // Columns size to their content and the group is centered, so the pair stays together
         // within 920 pixels.
-        var grid = new Grid { ColumnSpacing = 44, MaxWidth = 920, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Padding = new Thickness(32, 0, 32, 40) };  // top 0: shortcut-root
+        var grid = new Grid { ColumnSpacing = 44, MaxWidth = 920, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Padding = new Thickness(32, 0, 32, 40) };
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         grid.Children.Add(left);
@@ -40,11 +39,11 @@ static class FileReview
     public static StackPanel WelcomeText(string title, string subtitle)
     {
         var stack = new StackPanel { VerticalAlignment = VerticalAlignment.Center, MaxWidth = 430 };  // Auto: SideBySide column 0
-        var heading = D.Text(title, 36, 1, FontWeights.Bold);
-        heading.FontFamily = D.Display;
+        var heading = Ui.Text(title, 36, 1, FontWeights.Bold);
+        heading.FontFamily = Ui.Display;
         heading.CharacterSpacing = -14;
         stack.Children.Add(heading);
-        var note = D.Text(subtitle, 17, 0.78, null, true);
+        var note = Ui.Text(subtitle, 17, 0.78, null, true);
         note.Margin = new Thickness(0, 10, 0, 0);
         stack.Children.Add(note);
         return stack;
@@ -56,14 +55,14 @@ static class FileReview
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(40) });
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 
-        var art = D.Icon(icon, 26, D.White(0.62), 1.5);
+        var art = Ui.Icon(icon, 26, Ui.White(0.62), 1.5);
         art.VerticalAlignment = VerticalAlignment.Top;
         art.HorizontalAlignment = HorizontalAlignment.Left;
         row.Children.Add(art);
 
         var copy = new StackPanel { Spacing = 4 };
-        copy.Children.Add(D.Text(title, 17, 1, FontWeights.Medium));
-        copy.Children.Add(D.Text(detail, 13.5, 0.66, null, true));
+        copy.Children.Add(Ui.Text(title, 17, 1, FontWeights.Medium));
+        copy.Children.Add(Ui.Text(detail, 13.5, 0.66, null, true));
         Grid.SetColumn(copy, 1);
         row.Children.Add(copy);
         return row;
@@ -74,7 +73,7 @@ static class FileReview
         var grid = new Grid { ColumnSpacing = 7, Height = 28 };
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        var glass = D.Icon("magnifyingglass", 12, D.White(0.6), 2.2);
+        var glass = Ui.Icon("magnifyingglass", 12, Ui.White(0.6), 2.2);
         glass.VerticalAlignment = VerticalAlignment.Center;
         grid.Children.Add(glass);
         var box = new TextBox
@@ -90,12 +89,12 @@ static class FileReview
         box.TextChanged += (_, _) => apply.Trigger();
         // Cancelling on unload drops any pending call, so the callback does not fire for a box
         // that has left the tree.
-        box.Unloaded += (_, _) => apply.Cancel();  // flush runs the handler outside the render tree
+        box.Unloaded += (_, _) => apply.Cancel();
         Grid.SetColumn(box, 1);
         grid.Children.Add(box);
         var border = new Border
         {
-            Height = 28, Background = D.Black(0.16), BorderBrush = D.White(0.12), BorderThickness = new Thickness(1),
+            Height = 28, Background = Ui.Black(0.16), BorderBrush = Ui.White(0.12), BorderThickness = new Thickness(1),
             CornerRadius = new CornerRadius(8), Padding = new Thickness(10, 0, 10, 0), Child = grid
         };
         // With a null width the border takes its size from layout.
@@ -106,16 +105,16 @@ static class FileReview
     public static Button SortMenu(string[] titles, Func<int> current, Action<int> choose, Func<string, string>? caption = null)
     {
         caption ??= title => title;
-        var label = D.Text("", 12.5, 0.75);
+        var label = Ui.Text("", 12.5, 0.75);
         var content = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
         content.Children.Add(label);
-        var chevron = D.Icon("chevron.down", 9, D.White(0.75), 3);
+        var chevron = Ui.Icon("chevron.down", 9, Ui.White(0.75), 3);
         chevron.VerticalAlignment = VerticalAlignment.Center;
         content.Children.Add(chevron);
         var clear = Windows.UI.Color.FromArgb(0, 0, 0, 0);
-        var button = D.PlainButton(content, new CornerRadius(8), D.Br(clear), null, new Thickness(8, 5, 8, 5));
-        button.PointerEntered += (_, _) => button.Background = D.White(0.07);
-        button.PointerExited += (_, _) => button.Background = D.Br(clear);
+        var button = Ui.PlainButton(content, new CornerRadius(8), Ui.Br(clear), null, new Thickness(8, 5, 8, 5));
+        button.PointerEntered += (_, _) => button.Background = Ui.White(0.07);
+        button.PointerExited += (_, _) => button.Background = Ui.Br(clear);
 
         // The caption callback shapes only the button label. The menu rows always show the raw
         // titles.
@@ -130,7 +129,7 @@ static class FileReview
                 // The copy keeps each row's callback tied to its own index rather than to the
                 // final loop value.
                 var index = i;
-                stack.Children.Add(ScopePicker.OptionRow(D.Text(titles[i], 13, 1, FontWeights.Medium),
+                stack.Children.Add(ScopePicker.OptionRow(Ui.Text(titles[i], 13, 1, FontWeights.Medium),
                     current() == index, () => { choose(index); flyout.Hide(); button.Flyout = MakeFlyout(); Refresh(); }));
             }
             flyout.Content = stack;
@@ -146,21 +145,21 @@ static class FileReview
     public static Button ModeMenu(RemoveMode mode, Action<RemoveMode> choose)
     {
         var clear = Windows.UI.Color.FromArgb(0, 0, 0, 0);
-        var label = D.Text(ModeTitle(mode), 13, 0.85, FontWeights.Medium);
+        var label = Ui.Text(ModeTitle(mode), 13, 0.85, FontWeights.Medium);
         var content = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
         content.Children.Add(label);
-        var chevron = D.Icon("chevron.up.chevron.down", 9, D.White(0.85), 3);
+        var chevron = Ui.Icon("chevron.up.chevron.down", 9, Ui.White(0.85), 3);
         chevron.VerticalAlignment = VerticalAlignment.Center;
         content.Children.Add(chevron);
-        var button = D.PlainButton(content, new CornerRadius(8), D.Br(clear), null, new Thickness(8, 6, 8, 6));
-        button.PointerEntered += (_, _) => button.Background = D.White(0.07);
-        button.PointerExited += (_, _) => button.Background = D.Br(clear);
+        var button = Ui.PlainButton(content, new CornerRadius(8), Ui.Br(clear), null, new Thickness(8, 6, 8, 6));
+        button.PointerEntered += (_, _) => button.Background = Ui.White(0.07);
+        button.PointerExited += (_, _) => button.Background = Ui.Br(clear);
         var flyout = ScopePicker.MenuFlyout(FlyoutPlacementMode.Top);
         var stack = new StackPanel { Spacing = 2, Width = 170 };
         foreach (var item in new[] { RemoveMode.Permanent, RemoveMode.Recycle })
         {
             var captured = item;
-            stack.Children.Add(ScopePicker.OptionRow(D.Text(ModeTitle(item), 13, 1, FontWeights.Medium),
+            stack.Children.Add(ScopePicker.OptionRow(Ui.Text(ModeTitle(item), 13, 1, FontWeights.Medium),
                 mode == item, () => { flyout.Hide(); choose(captured); }));
         }
         flyout.Content = stack;
@@ -177,10 +176,10 @@ static class FileReview
             var flyout = ScopePicker.MenuFlyout(FlyoutPlacementMode.BottomEdgeAlignedLeft);
             var stack = new StackPanel { Spacing = 2, Width = 180 };
             stack.Children.Add(ScopePicker.OptionRow(
-                D.Text(Loc.L("打开所在文件夹"), 13, 1, FontWeights.Medium), false,
+                Ui.Text(Loc.L("打开所在文件夹"), 13, 1, FontWeights.Medium), false,
                 () => { flyout.Hide(); TableParts.Reveal(path); }));
             stack.Children.Add(ScopePicker.OptionRow(
-                D.Text(Loc.L("打开"), 13, 1, FontWeights.Medium), false,
+                Ui.Text(Loc.L("打开"), 13, 1, FontWeights.Medium), false,
                 () => { flyout.Hide(); Open(path); }));
             flyout.Content = stack;
             flyout.ShowAt(element, new FlyoutShowOptions { Position = args.GetPosition(element) });
@@ -257,13 +256,13 @@ static class FileReview
     {
         var stack = Kit.Column(0);
         stack.Children.Add(Ui.IllustrationView(Ui.IllustrationKey(illustration), 250, Ui.IllustrationMode.Working));
-        var heading = D.ShimmerText(title, 27, FontWeights.Bold);
+        var heading = Ui.ShimmerText(title, 27, FontWeights.Bold);
         heading.HorizontalAlignment = HorizontalAlignment.Center;
         heading.Margin = new Thickness(0, 24, 0, 0);
         stack.Children.Add(heading);
         // The detail is shortened as a path and shown in a monospace font, and it is trimmed with
         // an ellipsis past 560 pixels.
-        var file = D.Text(D.ShortPath(detail), 13, 0.48);
+        var file = Ui.Text(Ui.ShortPath(detail), 13, 0.48);
         file.FontFamily = new FontFamily("Cascadia Mono, Consolas");
         file.MaxWidth = 560;
         file.TextTrimming = TextTrimming.CharacterEllipsis;
@@ -273,10 +272,10 @@ static class FileReview
         // caption line at all.
         if (caption is not null)
         {
-            captionText = D.Text(caption, 12.5, 0.62);
+            captionText = Ui.Text(caption, 12.5, 0.62);
             stack.Children.Add(Kit.Center(captionText, new Thickness(0, 8, 0, 0)));
         }
-        var root = new Grid { Padding = new Thickness(32, 0, 32, 40) };  // top 0: shortcut-root
+        var root = new Grid { Padding = new Thickness(32, 0, 32, 40) };
         root.Children.Add(stack);
         return new BusyView { Root = root, Title = heading, Detail = file, Caption = captionText };
     }
@@ -284,30 +283,30 @@ static class FileReview
     public static UIElement Done(string illustration, RemoveMode mode, long bytes, int count, string? message, string? remainingTitle, Action showRemaining)
     {
         var text = new StackPanel { MaxWidth = 430, VerticalAlignment = VerticalAlignment.Center };  // Auto: SideBySide column 0
-        var title = D.Text(Loc.L("清理完毕"), 32, 1, FontWeights.Bold);
-        title.FontFamily = D.Display;
+        var title = Ui.Text(Loc.L("清理完毕"), 32, 1, FontWeights.Bold);
+        title.FontFamily = Ui.Display;
         text.Children.Add(title);
         var amount = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, Margin = new Thickness(0, 18, 0, 0) };
-        var check = D.Icon("checkmark.circle", 24, D.Br(D.Green), 1.6);
+        var check = Ui.Icon("checkmark.circle", 24, Ui.Br(Ui.Green), 1.6);
         check.VerticalAlignment = VerticalAlignment.Center;
         amount.Children.Add(check);
-        amount.Children.Add(D.Number(ByteText.Format(bytes), 22, D.White(1), FontWeights.Bold));
+        amount.Children.Add(Ui.Number(ByteText.Format(bytes), 22, Ui.White(1), FontWeights.Bold));
         // The wording depends on the mode. Recycled bytes are reported as moved to the recycle
         // bin, not as disk space freed.
-        var unit = D.Text(mode == RemoveMode.Permanent ? Loc.L("已移除") : Loc.L("已移到回收站"), 15, 0.78);
+        var unit = Ui.Text(mode == RemoveMode.Permanent ? Loc.L("已移除") : Loc.L("已移到回收站"), 15, 0.78);
         unit.VerticalAlignment = VerticalAlignment.Bottom;
         unit.Margin = new Thickness(0, 0, 0, 2);
         amount.Children.Add(unit);
         text.Children.Add(amount);
-        var detail = D.Text(mode == RemoveMode.Permanent ? Loc.L("共 {0} 个项目，已永久删除。", count) : Loc.L("共 {0} 个项目。清空回收站后才会释放磁盘空间。", count), 13, 0.6, null, true);
+        var detail = Ui.Text(mode == RemoveMode.Permanent ? Loc.L("共 {0} 个项目，已永久删除。", count) : Loc.L("共 {0} 个项目。清空回收站后才会释放磁盘空间。", count), 13, 0.6, null, true);
         detail.Margin = new Thickness(0, 10, 0, 0);
         text.Children.Add(detail);
         // The optional message, such as a RemoveOutcome summary, is shown in gold under the
         // totals.
         if (message is not null)
         {
-            var notice = D.Text(message, 13.5, 1, null, true);
-            notice.Foreground = D.Br(D.Gold);
+            var notice = Ui.Text(message, 13.5, 1, null, true);
+            notice.Foreground = Ui.Br(Ui.Gold);
             notice.Margin = new Thickness(0, 12, 0, 0);
             text.Children.Add(notice);
         }
@@ -315,7 +314,7 @@ static class FileReview
         // called only from that button.
         if (remainingTitle is not null)
         {
-            var remaining = D.FlowButton(remainingTitle, "list.bullet", Ui.FlowKind.Secondary);
+            var remaining = Ui.FlowButton(remainingTitle, "list.bullet", Ui.FlowKind.Secondary);
             remaining.HorizontalAlignment = HorizontalAlignment.Left;
             remaining.Margin = new Thickness(0, 24, 0, 0);
             remaining.Click += (_, _) => showRemaining();
