@@ -12,8 +12,6 @@ using Microsoft.UI.Xaml.Media;
 using Windows.Foundation;
 using Windows.UI;
 using RalvoLin.Engine;
-using Controls = Microsoft.UI.Xaml.Controls;
-using Media = Microsoft.UI.Xaml.Media;
 
 namespace RalvoLin;
 
@@ -69,9 +67,9 @@ sealed class DuplicatesPage
     readonly Sink _compare = new();
     bool _released;
 
-    Controls.ContentControl _emptyHost = new();
-    Controls.ContentControl _detailHost = new();
-    Controls.ContentControl _noticeHost = new() { IsTabStop = false };
+    ContentControl _emptyHost = new();
+    ContentControl _detailHost = new();
+    ContentControl _noticeHost = new() { IsTabStop = false };
     TextBlock? _busyTitle, _pathText, _caption, _groupTitle, _groupWasted;
     ListView? _list;
     List<DuplicateGroup> _visible = new();
@@ -313,8 +311,8 @@ sealed class DuplicatesPage
         picker.Margin = new Thickness(0, 34, 0, 0);
         panel.Children.Add(picker);
 
-        // The notice states a 10 MB floor: 10 × 1024 × 1024 = 10,485,760 bytes.
-        var threshold = Ui.Text(Loc.L("小于 {0} 的文件会跳过，不参与比对。", ByteText.Format(10L * 1024 * 1024)),
+        // The notice states the floor below which DuplicateFinder compares no file.
+        var threshold = Ui.Text(Loc.L("小于 {0} 的文件会跳过，不参与比对。", ByteText.Format(VolumeSnapshot.DuplicateCheckMinimum)),
             11.5, 0.5);
         threshold.Margin = new Thickness(0, 10, 0, 0);
         panel.Children.Add(threshold);
@@ -354,9 +352,9 @@ sealed class DuplicatesPage
             Go(Stage.Welcome);
             return;
         }
-        if (AppServices.ActivationPrompt() is { } offer)
+        if (AppServices.ActivationPrompt() is { } prompt)
         {
-            _message = offer;
+            _message = prompt;
             _messageKind = Ui.NoticeKind.Warning;
             Go(Stage.Welcome);
             return;
@@ -644,7 +642,7 @@ sealed class DuplicatesPage
         Grid.SetColumn(row, 1);
         wide.Children.Add(row);
 
-        var box = new Controls.Border
+        var box = new Border
         {
             CornerRadius = new CornerRadius(10), Height = 46, Margin = new Thickness(8, 1, 8, 1), Child = wide,
             Background = Ui.Br(Clear),
@@ -805,7 +803,7 @@ sealed class DuplicatesPage
         var reveal = TableParts.RevealButton(file.Path);
         reveal.Margin = new Thickness(0, 0, 10, 0);
         reveal.RenderTransformOrigin = new Point(0.5, 0.5);
-        reveal.RenderTransform = new Media.ScaleTransform { ScaleX = 0.9, ScaleY = 0.9 };
+        reveal.RenderTransform = new ScaleTransform { ScaleX = 0.9, ScaleY = 0.9 };
         var wide = new Grid();
         wide.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         wide.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
@@ -813,7 +811,7 @@ sealed class DuplicatesPage
         Grid.SetColumn(reveal, 1);
         wide.Children.Add(reveal);
 
-        var box = new Controls.Border { CornerRadius = new CornerRadius(12), Child = wide, Background = Ui.Br(Clear) };
+        var box = new Border { CornerRadius = new CornerRadius(12), Child = wide, Background = Ui.Br(Clear) };
         ToolTipService.SetToolTip(folder, file.Path);
         bool hovered = false;
         void Paint()
@@ -882,9 +880,9 @@ sealed class DuplicatesPage
         // Does nothing with an empty selection or before the page is attached to a window, since
         // the confirm dialog needs a XamlRoot.
         if (_selected.Count == 0 || XamlRoot is not { } root) return;
-        if (AppServices.ActivationPrompt() is { } offer)
+        if (AppServices.ActivationPrompt() is { } prompt)
         {
-            _message = offer;
+            _message = prompt;
             _messageKind = Ui.NoticeKind.Warning;
             Go(Stage.Results);
             return;

@@ -257,9 +257,9 @@ sealed class LargeFilesPage
             Go(Stage.Welcome);
             return;
         }
-        if (AppServices.ActivationPrompt() is { } offer)
+        if (AppServices.ActivationPrompt() is { } prompt)
         {
-            _message = offer;
+            _message = prompt;
             Go(Stage.Welcome);
             return;
         }
@@ -489,9 +489,9 @@ sealed class LargeFilesPage
     async Task RemoveAsync()
     {
         if (_selected.Count == 0 || XamlRoot is not { } root) return;
-        if (AppServices.ActivationPrompt() is { } offer)
+        if (AppServices.ActivationPrompt() is { } prompt)
         {
-            _message = offer;
+            _message = prompt;
             _messageKind = Ui.NoticeKind.Warning;
             Go(Stage.Results);
             return;

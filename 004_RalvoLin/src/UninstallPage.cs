@@ -339,9 +339,9 @@ sealed class UninstallPage
 
     async Task OpenAsync(InstalledApp app)
     {
-        if (AppServices.ActivationPrompt() is { } offer)
+        if (AppServices.ActivationPrompt() is { } prompt)
         {
-            _message = offer;
+            _message = prompt;
             _messageKind = Ui.NoticeKind.Warning;
             Go(Stage.List);
             return;
@@ -427,9 +427,9 @@ sealed class UninstallPage
     async Task UninstallAsync()
     {
         if (_plan is not { } plan || XamlRoot is not { } root) return;
-        if (AppServices.ActivationPrompt() is { } offer)
+        if (AppServices.ActivationPrompt() is { } prompt)
         {
-            _message = offer;
+            _message = prompt;
             _messageKind = Ui.NoticeKind.Warning;
             Go(Stage.Plan);
             return;
