@@ -56,7 +56,7 @@ namespace RalvoLin
             Program.Attach(mainWindow);
             if (startHidden)
             {
-                ((MainWindow)_window).HideToTray();
+                mainWindow.HideToTray();
             }
             else
             {

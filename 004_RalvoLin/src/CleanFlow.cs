@@ -253,8 +253,8 @@ sealed class CleanFlow
         if (_category is not null) return CategoryWelcome(_category);
         var stack = Kit.Column(0);
         // The large welcome uses a bigger illustration to leave room for the greeting title.
-        var illustration = _spec.BigWelcome ? 280.0 : 230.0;
-        stack.Children.Add(Ui.IllustrationView(_illustration, illustration, Ui.IllustrationMode.Idle));
+        var illustrationSize = _spec.BigWelcome ? 280.0 : 230.0;
+        stack.Children.Add(Ui.IllustrationView(_illustration, illustrationSize, Ui.IllustrationMode.Idle));
         if (_spec.BigWelcome)
         {
             var title = Ui.Text(Loc.L("欢迎使用 RalvoLin"), 36, 1, Microsoft.UI.Text.FontWeights.Bold);

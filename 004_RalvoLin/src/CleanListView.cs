@@ -2,8 +2,6 @@ using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using RalvoLin.Engine;
-using UiBrush = Microsoft.UI.Xaml.Media.Brush;
-using UiColor = Windows.UI.Color;
 
 namespace RalvoLin;
 
@@ -29,7 +27,7 @@ internal sealed class CleanListView : Grid
     /// entries' Selected flags. The list is cleared on every Rebuild, so closures never point at
     /// rows that were thrown away.
     /// </summary>
-    private readonly System.Collections.Generic.List<Action> _updaters = [];
+    private readonly List<Action> _updaters = [];
 
     private readonly TextBlock _footerLeft = Ui.Text("", 11.5, 0.6);
     private readonly TextBlock _footerRight = Ui.Text("", 11.5, 0.6);

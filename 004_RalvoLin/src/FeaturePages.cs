@@ -387,9 +387,8 @@ static class FeaturePages
     {
         var glyphTile = new Grid { Width = 34, Height = 34, VerticalAlignment = VerticalAlignment.Top };
         glyphTile.Children.Add(new Microsoft.UI.Xaml.Controls.Border { CornerRadius = new(10), Background = Br(tint, 0.16) });
-        // The power icon name is drawn with the sparkles glyph. The null-forgiving operator
-        // assumes Icon always returns an element for these names.
-        var glyph = Icon(icon == "power" ? "sparkles" : icon, 16, Br(tint), 2)!;
+        // The power icon name is drawn with the sparkles glyph.
+        var glyph = Icon(icon == "power" ? "sparkles" : icon, 16, Br(tint), 2);
         glyph.HorizontalAlignment = HorizontalAlignment.Center;
         glyph.VerticalAlignment = VerticalAlignment.Center;
         glyphTile.Children.Add(glyph);

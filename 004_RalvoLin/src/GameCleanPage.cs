@@ -27,7 +27,7 @@ sealed class GameCleanPage
     void ReleaseIdle() => _flow?.ReleaseIdle();
 
     /// <summary>
-    /// Any category other than Installed falls through to the cache entry, so a new GameCategory
+    /// Any category other than InstalledGames falls through to the cache entry, so a new GameCategory
     /// value would silently show cache text.
     /// </summary>
     static CategoryInfo Info(GameCategory category) => category switch

@@ -201,8 +201,7 @@ internal sealed class OptimizeFlow
     private UIElement Done()
     {
         // Only reached after RunAsync has stored a result, so _result is not null here.
-        var r = _result;
-        int done = r.Deleted, failed = r.Failed;
+        int done = _result.Deleted, failed = _result.Failed;
         var body = new StackPanel { MaxWidth = 440, VerticalAlignment = VerticalAlignment.Center };
         var headline = Ui.Text(failed == 0 ? Loc.L("优化完成") : Loc.L("优化已完成，部分未成功"), 30, 1, Microsoft.UI.Text.FontWeights.Bold, false);
         headline.FontFamily = Ui.Display;
@@ -214,7 +213,7 @@ internal sealed class OptimizeFlow
         body.Children.Add(DoneRow(Loc.L("{0} 项", done), Loc.L("维护已完成"), Ui.Green, false, 24));
         // The freed-space row is left out when nothing was freed; the failure row appears only
         // when at least one task failed.
-        if (r.FreedBytes > 0) body.Children.Add(DoneRow(ByteText.Format(r.FreedBytes), Loc.L("已释放的空间"), Ui.Cyan, false, 18));
+        if (_result.FreedBytes > 0) body.Children.Add(DoneRow(ByteText.Format(_result.FreedBytes), Loc.L("已释放的空间"), Ui.Cyan, false, 18));
         if (failed > 0) body.Children.Add(DoneRow(Loc.L("{0} 项", failed), Loc.L("未能完成"), Ui.Gold, true, 18));
 
         var page = new Grid { ColumnSpacing = 36, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Padding = new Thickness(32, 0, 32, 0) };

@@ -22,7 +22,7 @@ internal sealed record PieSlice(string Id, string Title, long Size, double Fract
     };
 
     // Below this share a slice stops being legible and merges into the "Others" sector.
-    const double minFraction = 0.015;
+    const double MinFraction = 0.015;
 
     public double Mid => (Start + End) / 2;
 
@@ -45,7 +45,7 @@ internal sealed record PieSlice(string Id, string Title, long Size, double Fract
         var folded = new List<SpaceItem>();
         foreach (SpaceItem item in items.Where(item => item.Bytes > 0))
         {
-            bool tooSmall = (double)item.Bytes / total < minFraction;
+            bool tooSmall = (double)item.Bytes / total < MinFraction;
             // Once nine items are kept, every later item folds into "Others" however large it is,
             // so input order decides which entries get colours. Tiny items fold without using up a
             // palette slot.

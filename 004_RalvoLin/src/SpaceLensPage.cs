@@ -215,7 +215,7 @@ sealed class SpaceLensPage
             reset = Ui.Pill(Loc.L("重新开始"), "chevron.left");
             reset.Click += async (_, _) =>
             {
-                if (XamlRoot is { } xr && !await Kit.ConfirmRestart(xr)) return;
+                if (XamlRoot is { } xaml && !await Kit.ConfirmRestart(xaml)) return;
                 Reset();
             };
         }
@@ -630,13 +630,13 @@ sealed class SpaceLensPage
     List<string> RelativeParts(string path)
     {
         var root = Trim(_rootPath);
-        var path2 = Trim(path);
-        if (Same(root, path2)) return new();
+        var trimmed = Trim(path);
+        if (Same(root, trimmed)) return new();
         // A drive root already ends in a backslash after Trim, so no second one is added. If the
         // path is not under the root, the whole path is split instead.
         var prefix = root.EndsWith('\\') ? root : root + "\\";
-        var relative = path2.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)
-            ? path2[prefix.Length..] : path2;
+        var relative = trimmed.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)
+            ? trimmed[prefix.Length..] : trimmed;
         return relative.Split('\\', StringSplitOptions.RemoveEmptyEntries).ToList();
     }
 

@@ -220,8 +220,8 @@ internal static class TableParts
         var grid = new Grid { Width = 15, Height = 15 };
         grid.Children.Add(new Ellipse
         {
-            Fill = RalvoLin.Ui.Br(Ui.Green, 0.2),
-            Stroke = RalvoLin.Ui.Br(Ui.Green, 0.8),
+            Fill = Ui.Br(Ui.Green, 0.2),
+            Stroke = Ui.Br(Ui.Green, 0.8),
             StrokeThickness = 1.2
         });
         var mark = Ui.Icon("checkmark", 9, Ui.Br(Ui.Green), 3.2);
@@ -246,7 +246,7 @@ internal static class TableParts
     {
         Width = 14,
         Height = 14,
-        Stroke = RalvoLin.Ui.White(0.24),
+        Stroke = Ui.White(0.24),
         StrokeThickness = 1.2,
         StrokeDashArray = new Microsoft.UI.Xaml.Media.DoubleCollection { 1.7, 1.7 }
     };

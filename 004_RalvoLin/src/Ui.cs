@@ -661,18 +661,18 @@ internal static class Ui
                 var spring = new BackEase { EasingMode = EasingMode.EaseOut, Amplitude = 0.9 };
                 // Separate scale animations are needed for X and Y, because one animation targets
                 // a single property.
-                var scale = new DoubleAnimation { From = 0.2, To = 1, BeginTime = TimeSpan.FromMilliseconds(150), Duration = TimeSpan.FromMilliseconds(520), EasingFunction = spring };
-                var scale2 = new DoubleAnimation { From = 0.2, To = 1, BeginTime = TimeSpan.FromMilliseconds(150), Duration = TimeSpan.FromMilliseconds(520), EasingFunction = spring };
+                var scaleX = new DoubleAnimation { From = 0.2, To = 1, BeginTime = TimeSpan.FromMilliseconds(150), Duration = TimeSpan.FromMilliseconds(520), EasingFunction = spring };
+                var scaleY = new DoubleAnimation { From = 0.2, To = 1, BeginTime = TimeSpan.FromMilliseconds(150), Duration = TimeSpan.FromMilliseconds(520), EasingFunction = spring };
                 var fade = new DoubleAnimation { From = 0, To = 1, BeginTime = TimeSpan.FromMilliseconds(150), Duration = TimeSpan.FromMilliseconds(220) };
-                Storyboard.SetTarget(scale, badgeTransform);
-                Storyboard.SetTargetProperty(scale, "ScaleX");
-                Storyboard.SetTarget(scale2, badgeTransform);
-                Storyboard.SetTargetProperty(scale2, "ScaleY");
+                Storyboard.SetTarget(scaleX, badgeTransform);
+                Storyboard.SetTargetProperty(scaleX, "ScaleX");
+                Storyboard.SetTarget(scaleY, badgeTransform);
+                Storyboard.SetTargetProperty(scaleY, "ScaleY");
                 Storyboard.SetTarget(fade, badge);
                 Storyboard.SetTargetProperty(fade, "Opacity");
                 var board = new Storyboard();
-                board.Children.Add(scale);
-                board.Children.Add(scale2);
+                board.Children.Add(scaleX);
+                board.Children.Add(scaleY);
                 board.Children.Add(fade);
                 board.Begin();
             };

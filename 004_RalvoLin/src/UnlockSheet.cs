@@ -116,12 +116,12 @@ internal sealed class UnlockSheet
         // Opacity starts at 0 right after the popup opens, so the first frame is not shown fully
         // visible before the fade begins.
         _layer.Opacity = 0;
-        var t = Ui.Transform(_card, 0.5, 0.5);
-        t.ScaleX = 0.96;
-        t.ScaleY = 0.96;
+        var landing = Ui.Transform(_card, 0.5, 0.5);
+        landing.ScaleX = 0.96;
+        landing.ScaleY = 0.96;
         Ui.Animate(_layer, "Opacity", 0, 1.0, 160);
-        Ui.Animate(t, "ScaleX", 0.96, 1.0, 220, new BackEase { EasingMode = EasingMode.EaseOut, Amplitude = 0.3 }, true);
-        Ui.Animate(t, "ScaleY", 0.96, 1.0, 220, new BackEase { EasingMode = EasingMode.EaseOut, Amplitude = 0.3 }, true);
+        Ui.Animate(landing, "ScaleX", 0.96, 1.0, 220, new BackEase { EasingMode = EasingMode.EaseOut, Amplitude = 0.3 }, true);
+        Ui.Animate(landing, "ScaleY", 0.96, 1.0, 220, new BackEase { EasingMode = EasingMode.EaseOut, Amplitude = 0.3 }, true);
 
         // Focus waits for Loaded because the text box cannot take focus before the popup's content
         // is in the visual tree.
