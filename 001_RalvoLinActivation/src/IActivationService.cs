@@ -20,7 +20,7 @@ public interface IActivationService
     /// server, an error status, an answer that is not the release document) throws
     /// <see cref="ServerException"/>.</summary>
     /// <param name="currentVersion">This build's application version, sent as the installed version.</param>
-    /// <param name="platform">This client's updater identity; such as <c>windows</c>.</param>
+    /// <param name="platform">This client's updater identity, such as <c>windows</c>.</param>
     Task<ReleaseInfo?> LatestReleaseAsync(
         string currentVersion,
         string platform,
